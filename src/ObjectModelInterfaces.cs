@@ -101,6 +101,27 @@ namespace WelnoVik
         public IntPtr Reserved7;
     }
 
+    /// <summary>
+    /// Agent server settings in the native layout: spctl_config_init writes the size, the ABI
+    /// version and the defaults, then the caller overwrites the fields it sets. The three strings
+    /// are UTF-8 and only need to live until spctl_set_config returns.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential)]
+    public struct SpctlConfig
+    {
+        public uint StructSize;
+        public uint AbiVersion;
+        public IntPtr BindHost;
+        public int Port;
+        public int EnableMcp;
+        public int ReadOnly;
+        public int RequireAuth;
+        public int AllowUnauthLan;
+        public int Reserved0;
+        public IntPtr ServerName;
+        public IntPtr ProductVersion;
+    }
+
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public unsafe delegate void SpctlFreeBufDelegate(IntPtr ctx, IntPtr ptr);
 

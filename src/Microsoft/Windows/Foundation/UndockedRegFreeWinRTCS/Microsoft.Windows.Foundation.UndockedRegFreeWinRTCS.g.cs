@@ -2,9 +2,9 @@
 
 namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
 {
-    using System.Linq;
-    using System.Runtime.CompilerServices;
-    using System.Runtime.InteropServices;
+    using global::System.Linq;
+    using global::System.Runtime.CompilerServices;
+    using global::System.Runtime.InteropServices;
 
     /// <summary>
     /// Class which activates Undocked RegFree WinRT

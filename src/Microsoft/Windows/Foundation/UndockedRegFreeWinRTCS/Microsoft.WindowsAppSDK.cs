@@ -12,7 +12,7 @@ namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
         {
             // The base directory variable must be set before the load call, which reads it to
             // locate the runtime next to the executable.
-            System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY", System.AppContext.BaseDirectory);
+            global::System.Environment.SetEnvironmentVariable("MICROSOFT_WINDOWSAPPRUNTIME_BASE_DIRECTORY", global::System.AppContext.BaseDirectory);
             NativeMethods.WindowsAppRuntime_EnsureIsLoaded();
         }
     }

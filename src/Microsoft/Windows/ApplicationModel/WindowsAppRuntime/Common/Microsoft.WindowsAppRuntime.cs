@@ -11,7 +11,7 @@ namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common
         /// <remarks>
         /// Ensures the Windows App SDK bootstrapper DLL is imported and ready before any calls are issued to APIs in it.
         /// </remarks>
-        [System.Runtime.CompilerServices.ModuleInitializer]
+        [global::System.Runtime.CompilerServices.ModuleInitializer]
         internal static void InitializeWindowsAppSDK()
         {
             // Runs as a module initializer, so the Windows App SDK runtime is loaded before any
