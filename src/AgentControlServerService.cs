@@ -63,7 +63,7 @@ namespace WelnoVik
             // Each lambda runs on a native worker thread. Bounded caps how long the native caller
             // waits per verb, and the timeouts are in milliseconds.
             _dGetState = (IntPtr c, out IntPtr j, out nuint l) => Json("get_state_json", () => _vm.AgentState(), out j, out l);
-            _dOpenMedia = (IntPtr c, string u, string o, out IntPtr j, out nuint l) => Json("open_media", () => Bounded(() => _vm.AgentOpenAsync(u, o), 30000), out j, out l);
+            _dOpenMedia = (IntPtr c, string u, string o, out IntPtr j, out nuint l) => Json("open_media", () => Bounded(() => _vm.OpenAsync(u, o), 30000), out j, out l);
             _dSetPlaying = (IntPtr c, int m, out IntPtr j, out nuint l) => Json("set_playing", () => Bounded(() => _vm.AgentSetPlayingAsync(m), 10000), out j, out l);
             _dSeek = (IntPtr c, double s, int a, out IntPtr j, out nuint l) => Json("seek", () => Bounded(() => _vm.AgentSeekAsync(s, a != 0), 10000), out j, out l);
             _dSetRate = (IntPtr c, double r, out IntPtr j, out nuint l) => Json("set_rate", () => Bounded(() => _vm.AgentSetRateAsync(r), 8000), out j, out l);
@@ -80,14 +80,14 @@ namespace WelnoVik
             _dSubDelay = (IntPtr c, int ms, out IntPtr j, out nuint l) => Json("sub_set_delay", () => _vm.AgentSubDelay(ms), out j, out l);
             _dGetHome = (IntPtr c, out IntPtr j, out nuint l) => Json("get_home_json", () => Bounded(() => _vm.AgentHomeAsync(), 20000), out j, out l);
             _dGetSources = (IntPtr c, out IntPtr j, out nuint l) => Json("get_sources_json", () => _vm.AgentSources(), out j, out l);
-            _dBrowse = (IntPtr c, string s, string p, out IntPtr j, out nuint l) => Json("browse", () => Bounded(() => _vm.AgentBrowseAsync(s, p), 30000), out j, out l);
+            _dBrowse = (IntPtr c, string s, string p, out IntPtr j, out nuint l) => Json("browse", () => Bounded(() => _vm.BrowseSourceToolAsync(s, p), 30000), out j, out l);
             _dTplRender = (IntPtr c, string n, int p, out IntPtr j, out nuint l) => Json("tpl_render", () => Bounded(() => _vm.AgentTplRenderAsync(n, p), 15000), out j, out l);
             _dTplClick = (IntPtr c, string p, string v, out IntPtr j, out nuint l) => Json("tpl_click", () => Bounded(() => _vm.AgentTplClickAsync(p, v), 15000), out j, out l);
             _dMenuInvoke = (IntPtr c, string h, string a, out IntPtr j, out nuint l) => Json("menu_invoke", () => Bounded(() => Task.Run(() => _vm.AgentMenuInvoke(h, a)), 15000), out j, out l);
-            _dCaptureFrame = (IntPtr c, out IntPtr b, out nuint l) => Png("capture_frame_png", () => _vm.AgentCaptureFramePngAsync(), out b, out l);
+            _dCaptureFrame = (IntPtr c, out IntPtr b, out nuint l) => Png("capture_frame_png", () => _vm.CaptureFramePngAsync(), out b, out l);
             _dCaptureUi = (IntPtr c, out IntPtr b, out nuint l) => Png("capture_ui_png", () => _vm.AgentCaptureUiPngAsync(), out b, out l);
             _dGetLogs = (IntPtr c, int lim, out IntPtr j, out nuint l) => Json("get_logs_json", () => AgentReply.Ok(ScorpioPlayer2027AgentLog.Snapshot(lim)), out j, out l);
-            _dCustomAction = (IntPtr c, string n, string a, out IntPtr j, out nuint l) => Json("custom_action", () => Bounded(() => _vm.AgentCustomActionAsync(n, a), 20000), out j, out l);
+            _dCustomAction = (IntPtr c, string n, string a, out IntPtr j, out nuint l) => Json("custom_action", () => Bounded(() => _vm.RunActionAsync(n, a), 20000), out j, out l);
             // A Normal handle keeps this instance alive while native may still call back. It is
             // never freed here, so the service lives for the whole process.
             _selfHandle = GCHandle.Alloc(this, GCHandleType.Normal);

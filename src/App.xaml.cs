@@ -18,6 +18,8 @@ namespace WelnoVik
         /// 启动指定文件（打开方式关联）时暂存的路径，MainWindow 建立后一次性读取。
         /// </summary>
         private static string _initialOpenPath;
+        /// <summary>The file taken from the command line; reading it does not clear it.</summary>
+        public static string LastOpenedFilePath { get; private set; }
         public static string TakeInitialOpenPath()
         {
             string p = _initialOpenPath;
@@ -48,7 +50,7 @@ namespace WelnoVik
                 {
                     string tok = argv[i]?.Trim().Trim('"');
                     if (string.IsNullOrEmpty(tok) || tok.StartsWith("-") || tok.StartsWith("/")) continue;
-                    if (File.Exists(tok)) { _initialOpenPath = Path.GetFullPath(tok); break; }
+                    if (File.Exists(tok)) { _initialOpenPath = LastOpenedFilePath = Path.GetFullPath(tok); break; }
                 }
             }
             catch { }

@@ -7,27 +7,25 @@ namespace WelnoVik
     public sealed class SingletonAttribute : Attribute
     {
     }
+}
 
-    public static class IOC
+namespace IOC
+{
+    public static class Container
     {
-        public static readonly Container Container = new Container();
-    }
-
-    public sealed class Container
-    {
-        private readonly ConcurrentDictionary<Type, object> _instances = new ConcurrentDictionary<Type, object>();
+        private static readonly ConcurrentDictionary<Type, object> _instances = new ConcurrentDictionary<Type, object>();
 
         /// <summary>
         /// Creates on first request with a public parameterless constructor and returns that same
         /// instance afterwards; the Singleton attribute is not consulted.
         /// </summary>
-        public T GetInstance<T>() where T : class =>
+        public static T GetInstance<T>() where T : class =>
             (T)_instances.GetOrAdd(typeof(T), t => Activator.CreateInstance(t));
 
         /// <summary>
         /// Replaces any instance already held for T.
         /// </summary>
-        public void Register<T>(T instance) where T : class =>
+        public static void Register<T>(T instance) where T : class =>
             _instances[typeof(T)] = instance;
     }
 }

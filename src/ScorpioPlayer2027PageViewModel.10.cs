@@ -13,8 +13,8 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase {
     /// is unavailable or fails. A negative audioStreamIndex means no explicit track choice.
     /// Failures are logged and shown as a status message, never thrown.
     /// </summary>
-    private async Task PlayInternalAsync(string name, string path, int audioStreamIndex,
-        double startAtSeconds)
+    public async Task PlayPathAsync(string path, string name, int audioStreamIndex = -1,
+        double startAtSeconds = 0)
     {
         // Recorded before any await, so the path is set even when opening later fails.
         _playingPath = path;
@@ -67,43 +67,9 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase {
                     _playback.SelectSubtitle(-1);
                     subIdx = -1;
                 }
-                // Captured here, off the UI thread, so the UI lambda below reads the same item
-                // these values came from.
-                var item = _playback.Item;
-                await RunAtUIAsync(() => {
-                    _audioTrackList = audioList;
-                    _subTrackList = subList;
-                    // Clears any subtitle surface left from the previous file before the new
-                    // source is attached.
-                    VideoPanel.SubtitleSwapChain = null;
-                    VideoPanel.SourceProvider = _mec;
-                    PlayerSurface.Visibility = Visibility.Visible;
-                    AudioTrackNames = audioList.Select(t => t.Label).ToList();
-                    // Falls back to the first entry when the selected stream is not listed.
-                    SelectedAudioIndex = audioIdx < 0 ? 0 : audioIdx;
-                    PlayerAudioTracksMenu.SelectOnceDisabled = false;
-                    SubtitleTrackNames = new List<string> { ScorpioPlayer2027Playback.SubtitleVideoOffText }
-                        .Concat(subList.Select(t => t.Label)).ToList();
-                    // Let the subtitle menu's own selection-changed path apply the
-                    // choice (saves track, refreshes the button label, switches SRT).
-                    PlayerSubtitleTracksMenu.SelectOnceDisabled = false;
-                    // Off the entry is at position 0, so -1 becomes 0 and list position 2 becomes
-                    // 3.
-                    SelectedSubtitleIndex = subIdx + 1;
-                    ChapterList = chapterList;
-                    // Artist is used only when AlbumArtist is blank. A non-blank AlbumArtist
-                    // always wins.
-                    if (!string.IsNullOrWhiteSpace(item.Artist) && string.IsNullOrWhiteSpace(item.AlbumArtist))
-                        ArtistText = item.Artist;
-                    if (!string.IsNullOrWhiteSpace(item.AlbumArtist))
-                        ArtistText = item.AlbumArtist;
-                    AlbumText = item.Album;
-                    GenreText = item.Genre;
-                    // A year of zero or less shows as empty text.
-                    YearText = item.Year > 0 ? item.Year.ToString() : "";
-                    StatusMessage = $"Playing: {name}";
-                    PlayButtonIcon = FluentIcons.Common.Symbol.Pause;
-                });
+                // This UI's track lists, selections and media player take the opened item the
+                // same way a stream opened for a source item does.
+                await AdoptOpenSourceAsync(name, startAtSeconds);
 
                 Log($"play (engine): {path} audio={selectedAudio} sub={selectedSub} " +
                     $"duration={_playback.Duration} chapters={chapterList.Count} " +
@@ -120,17 +86,17 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase {
                         await StorageFile.GetFileFromPathAsync(path));
                 await RunAtUIAsync(() => {
                     _mediaPlayer.Source = source;
-                    // Volume is kept in 0-100 here and the player takes 0-1, so 75 becomes 0.75.
-                    _mediaPlayer.Volume = Volume / 100.0;
+                    // Volume is kept as a 0-1 fraction, as the player takes it.
+                    _mediaPlayer.Volume = Volume;
                     _mediaPlayer.Play();
-                    PlayerSurface.Visibility = Visibility.Visible;
+                    PlayingFile = name; StatusText = name; IsPlaying = true;
                 });
                 Log($"play (WMF fallback): {path}");
             }
         }
         catch (Exception ex) {
             Log($"play path error: {ex.Message}");
-            UiDispatch.RunAtUI(() => { StatusMessage = $"Could not play: {name}"; });
+            UiDispatch.RunAtUI(() => { StatusText = $"Could not play: {name}"; });
         }
     }
 
@@ -192,8 +158,7 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase {
 
             // Set on the UI thread so the bound name and thumbnail update together.
             UiDispatch.RunAtUI(() => {
-                LastScreenshotName = name;
-                NotifyPropertyChanged(nameof(ScreenshotThumbnailPath));
+                RaisePropertyChanged(nameof(LastScreenshotPath));
             });
 
             Log($"screenshot -> {file} ({width}x{height} stride={stride})");

@@ -1,5 +1,4 @@
 using Microsoft.UI.Xaml.Media;
-using ScorpioX.ScorpioPlayer.PlaybackEngine.Net;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

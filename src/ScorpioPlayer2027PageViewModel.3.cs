@@ -160,15 +160,10 @@ namespace WelnoVik
                     if (lower.StartsWith("play ") && !int.TryParse(msg.Substring(5).Trim(), out idx)) idx = -1;
                     Task.Run(async () =>
                     {
-                        if (idx >= 0 && idx < Files.Count) PlayingFile = Files[idx].Path;
-                        var ok = !string.IsNullOrEmpty(PlayingFile) ? await StartOwnPlaybackAsync(PlayingFile) : false;
-                        ApplyIndexToPlayingFile(idx);
-                        if (!ok && !string.IsNullOrEmpty(PlayingFile))
-                        {
-                            var u = WmfUri(PlayingFile);
-                            _mediaPlayer.Open(u);
-                        }
-                        _mediaPlayer.Play();
+                        // The list's play path: the own engine, else Media Foundation. Without a
+                        // valid index the current file starts again.
+                        if (idx >= 0 && idx < Files.Count) await PlayPathAsync(Files[idx].Path, Files[idx].Name);
+                        else if (!string.IsNullOrEmpty(_playingPath)) await PlayPathAsync(_playingPath, PlayingFile);
                     });
                     return;
                 }
@@ -292,13 +287,13 @@ namespace WelnoVik
                     var target = wanted;
                     _ = Task.Run(async () =>
                     {
-                        await SelectSubtitleAsync(target);
+                        await RunAtUIAsync(() => SelectSubtitleByComboIndex(target));
                         _debugTcpServer?.BroadcastEvent(JsonExtensions.ToJSONString(new Dictionary<string, object?>
                         {
                             ["event"] = "sub",
                             ["subtitleTrackIndex"] = SubtitleTrackIndex,
                             ["subtitle"] = SubtitleTrackName ?? "",
-                            ["subtitleAvailable"] = SubtitleTrack.Available
+                            ["subtitleAvailable"] = SubtitleTracks.Count > 0
                         }));
                     });
                     return;
@@ -357,7 +352,7 @@ namespace WelnoVik
                     Task.Run(async () =>
                     {
                         var sw = System.Diagnostics.Stopwatch.StartNew();
-                        var n = await RenderTemplateAsync(tmpl, page, deferMenu: true);
+                        var n = await RenderTemplateAsync(tmpl, page, push: true);
                         sw.Stop();
                         _debugTcpServer?.BroadcastEvent(JsonExtensions.ToJSONString(new Dictionary<string, object?>
                         {
@@ -679,7 +674,7 @@ namespace WelnoVik
                                 srcDto.SettingsJson = s.SettingsJson;
                                 srcDto.ServerUrl = s.ServerUrl;
                                 srcDto.OperationName = s.OperationName;
-                                srcDto.Username = s.Username;
+                                srcDto.UserName = s.UserName;
                                 srcDto.Password = s.Password;
                             }
                         }
@@ -774,7 +769,7 @@ namespace WelnoVik
                 {
                     _ = Task.Run(async () =>
                     {
-                        var n = await RefreshHomeAsync(force: true);
+                        var n = await RefreshHomeAsync(showPane: true);
                         _debugTcpServer?.BroadcastEvent(JsonExtensions.ToJSONString(new Dictionary<string, object?>
                         {
                             ["event"] = "home",

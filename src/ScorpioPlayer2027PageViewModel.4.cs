@@ -602,15 +602,7 @@ namespace WelnoVik
                 if (LoopMode == "Playlist" && Files.Count > 1)
                 {
                     // Advance to the next file (wrapping to the first).
-                    int curIdx = -1;
-                    for (int i = 0; i < Files.Count; i++)
-                        if (string.Equals(Files[i].Path, _playingPath, StringComparison.OrdinalIgnoreCase)) { curIdx = i; break; }
-                    // If the playing path is no longer in Files, curIdx stays -1 and playback
-                    // restarts at the first file. Otherwise the modulo wraps the last file back to
-                    // index 0, so with 4 files index 3 advances to 0.
-                    int next = curIdx < 0 ? 0 : (curIdx + 1) % Files.Count;
-                    Log($"loop playlist -> play {next + 1}/{Files.Count}");
-                    _ = PlayFileAsync(next);
+                    _ = StepFileAsync(+1);
                     return;
                 }
                 if (LoopMode == "Shuffling" && Files.Count > 1)
@@ -635,6 +627,19 @@ namespace WelnoVik
             {
                 Log("media ended handler: " + ex.Message);
             }
+        }
+        /// <summary>Plays the file <paramref name="delta"/> places from the playing one in Files.</summary>
+        private Task StepFileAsync(int delta)
+        {
+            int curIdx = -1;
+            for (int i = 0; i < Files.Count; i++)
+                if (string.Equals(Files[i].Path, _playingPath, StringComparison.OrdinalIgnoreCase)) { curIdx = i; break; }
+            // If the playing path is no longer in Files, curIdx stays -1 and playback
+            // restarts at the first file. Otherwise the modulo wraps at both ends, so with 4
+            // files index 3 advances to 0 and index 0 steps back to 3.
+            int next = curIdx < 0 ? 0 : ((curIdx + delta) % Files.Count + Files.Count) % Files.Count;
+            Log($"loop playlist -> play {next + 1}/{Files.Count}");
+            return PlayFileAsync(next);
         }
         public void ApplyBalance(double balance)
         {

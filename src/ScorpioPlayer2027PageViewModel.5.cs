@@ -29,9 +29,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Navigation;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ScorpioPlayer2027.Reactive;
-using ScorpioPlayer2027.Models;
-using ScorpioPlayer2027.Views;
 using Windows.Data.Xml.Dom;
 using Windows.UI.Notifications;
 using Microsoft.UI;
@@ -41,10 +38,8 @@ using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Media.Animation;
 using IOC;
 using static IOC.Container;
-using static IOC.IUnkownFunctions;
 using ScorpioX.ScorpioPlayer.PlaybackEngine;
 using Windows.UI.Popups;
-using ScorpioPlayer2027.MVVM.Views.ViewModels;
 namespace WelnoVik;
 
 public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
@@ -141,7 +136,7 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
                     // The Off entry is added only when the list is empty, so SubtitleTracks keeps
                     // its rule that index 0 is Off. SubtitleComboIndexForStream depends on that.
                     if (SubtitleTracks.Count == 0)
-                        SubtitleTracks.Add(new ScorpioPlayer2027Track { StreamIndex = -1, Label = ScorpioPlayer2027.MVVM.Localization.LocalizationUI.ScorpioPlayer2027_SubtitlesOff.Translate() });
+                        SubtitleTracks.Add(new ScorpioPlayer2027Track { StreamIndex = -1, Label = LocalizationUI.ScorpioPlayer2027_SubtitlesOff.Translate() });
                     SubtitleTracks.Add(extTrack);
                     int idx = SubtitleTracks.Count - 1;
                     // This count leaves out the Off entry. With Off plus two external tracks, the
@@ -171,7 +166,7 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
                 // in SubtitleTracks are therefore dropped from the list, although their cues stay
                 // in _externalSubTracks.
                 SubtitleTracks.Clear();
-                SubtitleTracks.Add(new ScorpioPlayer2027Track { StreamIndex = -1, Label = ScorpioPlayer2027.MVVM.Localization.LocalizationUI.ScorpioPlayer2027_SubtitlesOff.Translate() });
+                SubtitleTracks.Add(new ScorpioPlayer2027Track { StreamIndex = -1, Label = LocalizationUI.ScorpioPlayer2027_SubtitlesOff.Translate() });
                 foreach (var t in tracks) SubtitleTracks.Add(t);
                 HasTracks = AudioTracks.Count > 1 || tracks.Count > 0 || Chapters.Count > 0;
                 StatusText = $"subtitle loaded: {Path.GetFileName(path)} ({tracks.Count})";
@@ -590,7 +585,7 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
     {
         // The parameter is a JSON empty-string literal. Row escapes it, so the handler receives
         // the two quote characters as its text.
-        var items = new List<string> { Row("off", ScorpioPlayer2027.MVVM.Localization.LocalizationUI.ScorpioPlayer2027_SubtitlesOff.Translate(), "CloseSubtitleCommand", "\"\"") };
+        var items = new List<string> { Row("off", LocalizationUI.ScorpioPlayer2027_SubtitlesOff.Translate(), "CloseSubtitleCommand", "\"\"") };
         foreach (var track in SubtitleTracks)
             if (track.StreamIndex >= 0)
                 items.Add(Row("sub" + track.StreamIndex, track.Label, "SelectSubtitleCommand", track.StreamIndex.ToString()));

@@ -104,10 +104,10 @@ namespace WelnoVik
                 Log($"item-store backend rc={rc} load rc={ld} dir={ScorpioPlayer2027ItemStoreBackend.Describe()}");
 
                 // one shared ScorpioX http io behind spfsc / sptf / sprch
-                IntPtr winHttp = ScorpioPlayer2027Interop.scorpiox_http_winhttp();
+                IntPtr winHttp = ScorpioPlayer2027Interop.ixrevik_http_winhttp();
                 // The http io is built only from a non-null WinHTTP handle. When either pointer is
                 // zero, no module is given an io, and spfsc_bind_http is skipped and logged as -1.
-                IntPtr http = winHttp == IntPtr.Zero ? IntPtr.Zero : ScorpioPlayer2027Interop.scorpiox_io_over_http(winHttp, IntPtr.Zero);
+                IntPtr http = winHttp == IntPtr.Zero ? IntPtr.Zero : ScorpioPlayer2027Interop.ixrevik_io_over_http(winHttp, IntPtr.Zero);
                 if (http != IntPtr.Zero) { ScorpioPlayer2027Interop.sptf_set_io(http); ScorpioPlayer2027Interop.spfsc_set_io(http); ScorpioPlayer2027Interop.sprch_set_io(http); }
                 int fscBind = http != IntPtr.Zero && winHttp != IntPtr.Zero ? ScorpioPlayer2027Interop.spfsc_bind_http(http, winHttp) : -1;
                 Log($"spfsc_bind_http -> {fscBind}");

@@ -5,7 +5,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ScorpioX.ScorpioPlayer.PlaybackEngine.Net;
 using System;
 using System.Buffers.Binary;
 using System.Diagnostics;
@@ -32,7 +31,7 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
         string tmpl = TemplateName, pg = TemplatePage;
         if (string.IsNullOrEmpty(tmpl) || string.IsNullOrEmpty(pg)) return;
         var sw = Stopwatch.StartNew();
-        int rc = await RenderTemplateAsync(tmpl, pg, refresh: true);
+        int rc = await RenderTemplateAsync(tmpl, pg, push: false);
         sw.Stop();
         _debugTcpServer?.BroadcastEvent(new { evt = "tpl", tpl = tmpl, page = pg, rc = rc, nodes = _session.Nodes.Count, sections = _session.Sections(), ms = sw.ElapsedMilliseconds, status = TemplateStatus, rows = TemplateRowsJson() }.ToJSONString());
     }
@@ -112,17 +111,40 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
 
     static bool s_initScanned;
 
+    // File rows as JSON.
+    string FilesJson()
+    {
+        var items = new JArray();
+        foreach (var f in Files)
+            items.Add(new JObject
+            {
+                ["name"] = f.Name,
+                ["path"] = f.Path,
+                ["size"] = f.SizeBytes,
+                ["folder"] = false,
+            });
+        return items.ToString(Formatting.None);
+    }
+
+    // Reply of the script-side command set: ok, the action's name and whatever it adds.
+    static AgentReply R(string what, JObject? extra = null)
+    {
+        var o = new JObject { ["ok"] = true, ["action"] = what };
+        if (extra != null) o.Merge(extra);
+        return AgentReply.Ok(o);
+    }
+
     internal async Task<AgentReply> HandleScorpioPlayer2027Async(AgentRequest req, string? what)
     {
         switch ((what ?? "").ToLowerInvariant())
         {
-            case "choose":      await PickFileAsync(); return R("choose");
+            case "choose":      await OpenFolderAsync(); return R("choose");
             case "scan":
             {
                 string primaryScan = req.GetStr("path",
                     Path.GetDirectoryName(App.LastOpenedFilePath ?? "") ??
                     Environment.GetEnvironmentVariable("USERPROFILE") ?? "");
-                await ScanDirectoryAsync(primaryScan);
+                await ReadFolderAsync(primaryScan);
                 return R("scan");
             }
             // Directory scan requested by the script side; falls back to the
@@ -134,7 +156,7 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
                         Environment.GetEnvironmentVariable("USERPROFILE") ?? "", ".scorpioplayer",
                         (req.GetStr("params", "") ?? "").Replace('/', System.IO.Path.DirectorySeparatorChar)))));
                 if (!string.IsNullOrEmpty(a) && System.IO.Directory.Exists(Environment.ExpandEnvironmentVariables(a)))
-                    await ScanDirectoryAsync(a);
+                    await ReadFolderAsync(a);
                 else
                     _debugTcpServer?.BroadcastEvent(new JObject
                     {
@@ -148,30 +170,20 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
             case "filelist":
             {
                 var items = new JArray();
-            UiDispatch.RunAtUI(() =>
-            {
-                foreach (var f in Files)
-                    items.Add(new JObject
-                    {
-                        ["name"] = f.Name,
-                        ["path"] = f.Path,
-                        ["size"] = f.SizeBytes,
-                        ["folder"] = false,
-                    });
-            });
+                await RunAtUIAsync(() => items = JArray.Parse(FilesJson()));
                 _debugTcpServer?.BroadcastEvent(new JObject
                 {
                     ["evt"] = "files",
-                    ["dir"] = ScanDir.Text ?? "",
+                    ["dir"] = FolderPath ?? "",
                     ["count"] = Files.Count,
                     ["items"] = items,
                 }.ToString(Formatting.None));
                 return R("filelist");
             }
-            case "load":        await LoadSelectedFileAsync(); return R("load");
-            case "play-pause":  page.PlayPausePlayback(); return R("play-pause");
-            case "stop":        page.StopPlayback();      return R("stop");
-            case "unload":      page.UnloadMedia();       return R("unload");
+            case "load":        await PlayFileAsync(Files.IndexOf(SelectedFile)); return R("load");
+            case "play-pause":  PlayPause();              return R("play-pause");
+            case "stop":        StopAndClose();           return R("stop");
+            case "unload":      StopAndClose();           return R("unload");
             case "template":
             {
                 string tmpl = req.GetStr("args", req.GetStr("name", "playing"));
@@ -179,10 +191,10 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
                 if (pg.StartsWith("player_"))
                     pg = $"player_{Guid.NewGuid():N}"[..13];
                 var sw = Stopwatch.StartNew();
-                int rc = await page.RenderTemplateAsync(tmpl, pg);
+                int rc = await RenderTemplateAsync(tmpl, pg);
                 sw.Stop();
                 _debugTcpServer?.BroadcastEvent(new { evt = "tpl", tpl = tmpl, page = pg, rc = rc, nodes = _session.Nodes.Count, sections = _session.Sections(), ms = sw.ElapsedMilliseconds, status = TemplateStatus, rows = TemplateRowsJson() }.ToJSONString());
-                return R("template", new JObject { ["rc"] = rc, ["nodes"] = _session.Nodes.Count, ["sections"] = _session.Sections() });
+                return R("template", new JObject { ["rc"] = rc, ["nodes"] = _session.Nodes.Count, ["sections"] = new JArray(_session.Sections().ToArray()) });
             }
             // Render the session's menu as a flyout anchored at the page root.
             // data.show=false builds and reports the tree without opening it.
@@ -219,10 +231,10 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
 
             // With no files loaded, browse exactly once per process.
             case "open":
-                if (_files.Count == 0 && !s_initScanned)
+                if (Files.Count == 0 && !s_initScanned)
                 {
                     s_initScanned = true;
-                    await PickFileAsync();
+                    await OpenFolderAsync();
                 }
                 return R("open");
             case "prev":        await StepFileAsync(-1); return R("prev");

@@ -13,7 +13,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ScorpioX.ScorpioPlayer.PlaybackEngine.Net;
 using Windows.ApplicationModel;
 using Windows.Foundation;
 using Windows.Graphics;
@@ -116,7 +115,7 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
                 });
                 // Passing rerenderIfEmpty asks for the home rows to be rendered again when there
                 // are none, so the reported count reflects a populated panel.
-                int rows = await RefreshHomeAsync(rerenderIfEmpty: true);
+                int rows = await RefreshHomeAsync(showPane: true);
                 return AgentReply.Ok(new JObject { ["ok"] = true, ["rows"] = rows });
 
             case "show_settings":
@@ -127,7 +126,7 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
                 });
                 int settingsRows = await RenderTemplateAsync(
                     args.Value<string>("template") ?? "settings.json",
-                    args.Value<string>("page") ?? "", force: true);
+                    args.Value<string>("page") ?? "", push: true);
                 return AgentReply.Ok(new JObject { ["ok"] = settingsRows >= 0, ["rows"] = settingsRows });
 
             case "show_agent_panel":

@@ -77,7 +77,7 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
             // SelectedFile null.
             await RunAtUIAsync(() =>
             {
-                Files = new ObservableCollection<ScorpioPlayer2027FileItem>(list);
+                Files.Clear(); foreach (var f in list) Files.Add(f);
                 SelectedFile = list.Count > 0 ? list[0] : null;
             });
             Log($"list: {list.Count} video file(s) in {folder.Path}");
@@ -85,6 +85,17 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
         catch (Exception ex)
         {
             Log("list error: " + ex.Message);
+            UiDispatch.RunAtUI(() => StatusText = ex.Message);
+        }
+    }
+
+    /// <summary>Lists the folder at <paramref name="path"/> as a picked folder is listed.</summary>
+    private async Task ReadFolderAsync(string path)
+    {
+        try { await ListFolderAsync(await StorageFolder.GetFolderFromPathAsync(path)); }
+        catch (Exception ex)
+        {
+            Log("open folder error: " + ex.Message);
             UiDispatch.RunAtUI(() => StatusText = ex.Message);
         }
     }

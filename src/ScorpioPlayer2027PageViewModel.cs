@@ -24,7 +24,7 @@ namespace WelnoVik
         {
             // A negative row count means the refresh failed. It is passed through as row_count,
             // and ok becomes false.
-            int rows = await RefreshHomeAsync(forceReload: false);
+            int rows = await RefreshHomeAsync(showPane: false);
             var items = new JArray();
             // HomeItems is a UI-bound collection, so it is read on the UI thread.
             await RunAtUIAsync(() =>
@@ -239,9 +239,12 @@ namespace WelnoVik
                 {
                     // The capture target is taken in order: whole content host, then render target
                     // element, then template host, using the first that is non-null.
-                    var target = RootContentHost ?? RenderTargetElement ?? TemplateHostElement;
+                    var target = App.MainWindow?.Content ?? PageRoot ?? (UIElement)_templateHost;
                     if (target == null) { err = "no capture target"; tcs.TrySetResult(false); return; }
-                    WidthHeightPixels(target, out int sw, out int sh);
+                    // Pixel size is the layout size times the display scale, as the page reports
+                    // the video rectangle.
+                    double scale = target.XamlRoot?.RasterizationScale ?? 1.0;
+                    int sw = (int)(target.ActualSize.X * scale), sh = (int)(target.ActualSize.Y * scale);
                     // A zero size usually means the element has not been laid out yet. RenderAsync
                     // would fail on it, so this stops early.
                     if (sw <= 0 || sh <= 0) { err = $"bad size {sw}x{sh}"; tcs.TrySetResult(false); return; }
@@ -361,6 +364,8 @@ namespace WelnoVik
         public SimpleCommand OpenFolderCommand { get; }
         public SimpleCommand ReloadBundleCommand { get; }
         public ObservableCollection<ScorpioPlayer2027FileItem> Files { get; } = new();
+        /// <summary>The file list's selection: the first file of a newly listed folder.</summary>
+        public ScorpioPlayer2027FileItem SelectedFile { get; private set; }
 
         private string _folderName = "";
         private string _folderPath = "";

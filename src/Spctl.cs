@@ -142,4 +142,22 @@ public readonly struct AgentReply
  public static AgentReply Fail(string why) { return new AgentReply(SpctlNative.SPCTL_ERR_BACKEND, new Newtonsoft.Json.Linq.JValue(why)); }
 }
 
+/// <summary>
+/// The arguments of an agent action, read by field name or by a dotted path such as data.show. A
+/// missing, null or empty field gives the fallback.
+/// </summary>
+public sealed class AgentRequest
+{
+ readonly Newtonsoft.Json.Linq.JObject _args;
+ public AgentRequest(Newtonsoft.Json.Linq.JObject args) { _args = args ?? new Newtonsoft.Json.Linq.JObject(); }
+ public string GetStr(string key, string fallback)
+ {
+  var t = _args.SelectToken(key);
+  if (t == null || t.Type == Newtonsoft.Json.Linq.JTokenType.Null) return fallback;
+  var s = t.Type == Newtonsoft.Json.Linq.JTokenType.String ? (string)t : t.ToString(Newtonsoft.Json.Formatting.None);
+  return string.IsNullOrEmpty(s) ? fallback : s;
+ }
+ public bool GetBool(string key, bool fallback) { return bool.TryParse(GetStr(key, ""), out var b) ? b : fallback; }
+}
+
 } // namespace WelnoVik

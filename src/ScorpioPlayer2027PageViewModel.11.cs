@@ -19,17 +19,17 @@ using System.Net.Sockets;
 
 namespace WelnoVik
 {
-    public partial class CalnoLioPageViewModel : ViewModelBase
+    public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
     {
         private void ShowAgent() { AgentVisible = false; TemplateVisible = false; HomeVisible = true; }
         private void HideAgent() { AgentVisible = false; HomeVisible = false; }
         private void ForceHideAgent() { AgentVisible = false; HomeVisible = false; TemplateVisible = false; }
-        public async Task<bool> PlaySourceItemAsync(CalnoLioSource src, CalnoLioSourceItem item, bool viaStream = false, double? startAtOverride = null)
+        public async Task<bool> PlaySourceItemAsync(ScorpioPlayer2027Source src, ScorpioPlayer2027SourceItem item, bool viaStream = false, double? startAtOverride = null)
         {
             if (src == null || item == null) return false;
             string rt = (src.RuntimeType ?? "").ToUpperInvariant();
             // explicit start position wins; otherwise resume a remembered position past 5s
-            double resumeExplicit = CalnoLioRemember.GetResume(!string.IsNullOrEmpty(item.Id) ? item.Id : CalnoLioRemember.KeyFor(rt.ToLowerInvariant(), src.Folder ?? "", item.Name));
+            double resumeExplicit = ScorpioPlayer2027Remember.GetResume(!string.IsNullOrEmpty(item.Id) ? item.Id : ScorpioPlayer2027Remember.KeyFor(rt.ToLowerInvariant(), src.Folder ?? "", item.Name));
             // A remembered position of 5 seconds or less starts from 0; startAtOverride wins even
             // when it is 0.
             double startAt = startAtOverride ?? (resumeExplicit > 5d ? resumeExplicit : 0d);
@@ -46,7 +46,7 @@ namespace WelnoVik
                 try { _activeStream?.Dispose(); } catch { }
                 _activeStream = null;
                 string err;
-                var ps = CalnoLioProtocolStream.Open(src, item, out err);
+                var ps = ScorpioPlayer2027ProtocolStream.Open(src, item, out err);
                 if (ps == null) { await RunAtUIAsync(() => StatusText = err); Log("netplay " + rt + " open failed: " + err); return false; }
                 // If the engine cannot open the stream, the protocol stream is disposed here
                 // because _activeStream does not own it yet.
@@ -76,8 +76,8 @@ namespace WelnoVik
         {
             // Track lists and selections are copied off the engine before switching to the UI
             // thread, so the UI sees one consistent snapshot.
-            var audioList = new List<CalnoLioTrack>(_playback.AudioTracks);
-            var subList = new List<CalnoLioTrack>(_playback.SubtitleTracks);
+            var audioList = new List<ScorpioPlayer2027Track>(_playback.AudioTracks);
+            var subList = new List<ScorpioPlayer2027Track>(_playback.SubtitleTracks);
             var chapterList = new List<string>(_playback.Chapters);
             int selectedAudio = _playback.SelectedAudioIndex;
             int selectedSub = _playback.PrimarySubtitleIndex;
@@ -92,7 +92,7 @@ namespace WelnoVik
                 SubtitleTracks.Clear();
                 // The "off" entry is only added when real subtitles exist, which shifts every
                 // subtitle index by one in SubtitleTracks.
-                if (subList.Count > 0) SubtitleTracks.Add(new CalnoLioTrack { StreamIndex = -1, Label = TranslateExtensions.Translate(LocalizationUI.CalnoLio_SubtitlesOff) });
+                if (subList.Count > 0) SubtitleTracks.Add(new ScorpioPlayer2027Track { StreamIndex = -1, Label = TranslateExtensions.Translate(LocalizationUI.ScorpioPlayer2027_SubtitlesOff) });
                 foreach (var t in subList) SubtitleTracks.Add(t);
                 Chapters.Clear(); foreach (var t in chapterList) Chapters.Add(t);
                 // A single audio track alone does not count as having tracks to choose from.
@@ -128,26 +128,26 @@ namespace WelnoVik
         public void RememberPosition(double seconds)
         {
             if (string.IsNullOrEmpty(PlayingFile)) return;
-            CalnoLioRemember.SetResume(CalnoLioRemember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile), seconds);
+            ScorpioPlayer2027Remember.SetResume(ScorpioPlayer2027Remember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile), seconds);
         }
-        public string AddBookmark(double seconds, string label)
+        public string AddBookmark(double seconds, string label = "")
         {
             // With nothing playing no bookmark is stored and an empty key is returned.
             if (string.IsNullOrEmpty(PlayingFile)) return "";
-            string key = CalnoLioRemember.AddBookmark(CalnoLioRemember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile), seconds, label);
+            string key = ScorpioPlayer2027Remember.AddBookmark(ScorpioPlayer2027Remember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile), seconds, label);
             Log($"bookmark {key} at {seconds:0.0}s");
             return key;
         }
         public string BookmarksJson()
         {
-            return CalnoLioRemember.BookmarksJson(CalnoLioRemember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile));
+            return ScorpioPlayer2027Remember.BookmarksJson(ScorpioPlayer2027Remember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile));
         }
         public double ResumeForCurrent()
         {
-            return CalnoLioRemember.GetResume(CalnoLioRemember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile));
+            return ScorpioPlayer2027Remember.GetResume(ScorpioPlayer2027Remember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile));
         }
 
-        private static readonly string _logPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "calnolio-debug.log");
+        private static readonly string _logPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "scorpioplayer2027-debug.log");
 		private static string AppVersionString { get { return AppPaths.AppVersion; } }
         private static readonly string[] VideoExtensions = { ".mp4", ".mkv", ".mov", ".avi", ".m4v", ".ts", ".m2ts", ".webm", ".wmv" };
         private static readonly List<nint> _pinnedNativeStructs = new List<nint>();
