@@ -239,7 +239,7 @@ namespace WelnoVik
                 {
                     // The capture target is taken in order: whole content host, then render target
                     // element, then template host, using the first that is non-null.
-                    var target = App.MainWindow?.Content ?? PageRoot ?? (UIElement)_templateHost;
+                    var target = App.MainWindow?.Content ?? PageRoot ?? (Microsoft.UI.Xaml.UIElement)_templateHost;
                     if (target == null) { err = "no capture target"; tcs.TrySetResult(false); return; }
                     // Pixel size is the layout size times the display scale, as the page reports
                     // the video rectangle.
