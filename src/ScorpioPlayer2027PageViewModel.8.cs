@@ -188,7 +188,11 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
                     : AgentReply.Ok(new JObject { ["ok"] = true, ["path"] = shot });
 
             default:
-                return AgentReply.NotFound($"unknown action '{name}' (try list_actions)");
+                // Names this switch does not know go on to the script-side command set, which
+                // answers "unknown" for the rest.
+                var other = await HandleScorpioPlayer2027Async(new AgentRequest(args), name);
+                return (string)other.Body?["action"] != "unknown" ? other
+                    : AgentReply.NotFound($"unknown action '{name}' (try list_actions)");
         }
     }
 

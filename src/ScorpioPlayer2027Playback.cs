@@ -439,6 +439,19 @@ public sealed class ScorpioPlayer2027Playback
         return src;
     }
 
+    /// <summary>
+    /// Starts casting <paramref name="playable"/> over an open casting connection: the device is
+    /// handed the address itself to fetch. Returns that address and whether the device accepted.
+    /// </summary>
+    public static async Task<(Uri HashUri, bool IsOk)> PrepareForCastAsync(Uri playable, Windows.Media.Casting.CastingConnection connection)
+    {
+        var player = new MediaPlayer { Source = Windows.Media.Core.MediaSource.CreateFromUri(playable) };
+        var source = player.GetAsCastingSource();
+        source.PreferredSourceUri = playable;
+        var status = await connection.RequestStartCastingAsync(source);
+        return (source.PreferredSourceUri, status == Windows.Media.Casting.CastingConnectionErrorStatus.Succeeded);
+    }
+
     public void Shutdown()
     {
         if (_source is not null)
