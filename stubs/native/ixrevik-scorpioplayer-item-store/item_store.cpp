@@ -35,20 +35,26 @@ int fail(std::string why) {
     return -1;
 }
 
+// The scope's container (made when create is set), or nullptr.
+json* container(int scope, const char* c, bool create) {
+    if (scope < 0 || scope > 1 || !c || (!create && !g_scopes[scope].contains(c))) return nullptr;
+    return &g_scopes[scope][c];
+}
+
 // The container's value for key, or nullptr (with the reason in t_error).
 json* find(int scope, const char* c, const char* k) {
-    if (scope < 0 || scope > 1) { fail("unknown scope " + std::to_string(scope)); return nullptr; }
-    if (!c || !k) { fail("container and key are required"); return nullptr; }
-    json& s = g_scopes[scope];
-    auto ci = s.find(c);
-    if (ci == s.end() || !ci->contains(k)) { fail(std::string("no key '") + k + "' in " + c); return nullptr; }
-    return &(*ci)[k];
+    json* con = container(scope, c, false);
+    if (!con || !k || !con->contains(k)) {
+        fail("no key '" + std::string(k ? k : "") + "' in scope " + std::to_string(scope) + " " + (c ? c : ""));
+        return nullptr;
+    }
+    return &(*con)[k];
 }
 
 int put(int scope, const char* c, const char* k, json v) {
-    if (scope < 0 || scope > 1) return fail("unknown scope " + std::to_string(scope));
-    if (!c || !k) return fail("container and key are required");
-    g_scopes[scope][c][k] = std::move(v);
+    json* con = container(scope, c, true);
+    if (!con || !k) return fail("a scope 0 or 1, a container and a key are required");
+    (*con)[k] = std::move(v);
     return 0;
 }
 
@@ -135,22 +141,21 @@ SP_EXPORT int spis_get_i64(int scope, const char* c, const char* k, int64_t* out
 SP_EXPORT int spis_remove(int scope, const char* c, const char* k) {
     std::lock_guard<std::mutex> g(g_lock);
     if (!find(scope, c, k)) return -1;
-    g_scopes[scope][c].erase(k);
+    container(scope, c, false)->erase(k);
     return 0;
 }
 
 SP_EXPORT int spis_key_count(int scope, const char* c) {
     std::lock_guard<std::mutex> g(g_lock);
-    if (scope < 0 || scope > 1 || !c || !g_scopes[scope].contains(c)) return 0;
-    return (int)g_scopes[scope][c].size();
+    json* con = container(scope, c, false);
+    return con ? (int)con->size() : 0;
 }
 
 SP_EXPORT const char* spis_key_at(int scope, const char* c, int i) {
     std::lock_guard<std::mutex> g(g_lock);
-    if (scope < 0 || scope > 1 || !c || !g_scopes[scope].contains(c)) return sp::ret("");
-    json& con = g_scopes[scope][c];
-    if (i < 0 || i >= (int)con.size()) return sp::ret("");
-    auto it = con.begin();
+    json* con = container(scope, c, false);
+    if (!con || i < 0 || i >= (int)con->size()) return sp::ret("");
+    auto it = con->begin();
     std::advance(it, i);
     return sp::ret(it.key());
 }
@@ -160,7 +165,7 @@ SP_EXPORT const char* spis_key_at(int scope, const char* c, int i) {
 SP_EXPORT const char* spis_bookmark_add_point(const char* media, int64_t ms, const char* label) {
     if (!media || !*media) { fail("a media key is required"); return sp::ret(""); }
     std::lock_guard<std::mutex> g(g_lock);
-    json& con = g_scopes[1]["bookmarks"];
+    json& con = *container(1, "bookmarks", true);
     std::string key;
     for (size_t n = con.size() + 1; key.empty() || con.contains(key); n++) key = std::string(media) + "#" + std::to_string(n);
     con[key] = {{"media", media}, {"type", 0}, {"start_ms", ms}, {"label", label ? label : ""}};
@@ -170,8 +175,9 @@ SP_EXPORT const char* spis_bookmark_add_point(const char* media, int64_t ms, con
 SP_EXPORT const char* spis_bookmarks_json(const char* media, int type) {
     std::lock_guard<std::mutex> g(g_lock);
     json out = json::array();
-    if (media && g_scopes[1].contains("bookmarks"))
-        for (auto& [key, b] : g_scopes[1]["bookmarks"].items())
+    json* con = container(1, "bookmarks", false);
+    if (media && con)
+        for (auto& [key, b] : con->items())
             if (b.is_object() && b.value("media", "") == media && (type < 0 || b.value("type", -1) == type)) {
                 json e = {{"key", key}};
                 e.update(b);
