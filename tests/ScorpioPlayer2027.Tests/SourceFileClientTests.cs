@@ -1,0 +1,131 @@
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using WelnoVik;
+using Xunit;
+
+namespace ScorpioPlayer2027.Tests;
+
+// SMB2 / SMB3 / SFTP / NFS sources through the source manager and the protocol stream, against the
+// loopback sshd (port 2227) and smbd (port 4455, share "media") that .ci/run starts, both serving
+// /srv/sp2027-media to user sp2027: folders alpha/ and Zeta/ (holding z.mkv), files a.mp4 and
+// B.mkv (70000 bytes, byte i = i % 251).
+public class SourceFileClientTests
+{
+    const string User = "sp2027", Password = "sp2027-pass";
+
+    // The file-client tables, registered as the view model registers them at boot (VM.6.cs), with
+    // SMB3 as a byte copy under its own id and type. Registering again replaces, so no reset.
+    static readonly Lazy<bool> Registered = new(() =>
+    {
+        ScorpioPlayer2027Interop.spffa_register(ScorpioPlayer2027Interop.spsmbc_spffa_backend());
+        ScorpioPlayer2027Interop.spffa_register(Clone(ScorpioPlayer2027Interop.spsmb3c_spffa_backend(), 72, 8, "smb3"));
+        ScorpioPlayer2027Interop.spffa_register(ScorpioPlayer2027Interop.spsftpc_spffa_backend());
+        ScorpioPlayer2027Interop.spffa_register(ScorpioPlayer2027Interop.spnfsc_spffa_backend());
+        ScorpioPlayer2027Interop.sprch_register(ScorpioPlayer2027Interop.spsmbc_sprch_handler());
+        ScorpioPlayer2027Interop.sprch_register(Clone(ScorpioPlayer2027Interop.spsmb3c_sprch_handler(), 48, 0, "SMB3"));
+        ScorpioPlayer2027Interop.sprch_register(ScorpioPlayer2027Interop.spsftpc_sprch_handler());
+        ScorpioPlayer2027Interop.sprch_register(ScorpioPlayer2027Interop.spnfsc_sprch_get());
+        return true;
+    });
+
+    static IntPtr Clone(IntPtr table, int size, int at, string id)
+    {
+        IntPtr p = Marshal.AllocHGlobal(size);
+        byte[] b = new byte[size];
+        Marshal.Copy(table, b, 0, size);
+        Marshal.Copy(b, 0, p, size);
+        Marshal.WriteIntPtr(p, at, Marshal.StringToHGlobalAnsi(id));
+        return p;
+    }
+
+    static ScorpioPlayer2027Source Source(string type, string url, string password = Password)
+    {
+        _ = Registered.Value;
+        var src = new ScorpioPlayer2027Source { Name = "ci-" + type, RuntimeType = type, ServerUrl = url, UserName = User, Password = password };
+        src.SettingsJson = ScorpioPlayer2027SourceManager.BuildSettings(src);
+        return src;
+    }
+
+    static void RequireServer(string what, int port)
+    {
+        try { using var c = new TcpClient(); c.Connect("127.0.0.1", port); }
+        catch (SocketException) { Assert.Fail($"no {what} test server on 127.0.0.1:{port}: .ci/run starts it"); }
+    }
+
+    static void AssertRootListing(ScorpioPlayer2027SourceManager sm, ScorpioPlayer2027Source src, string locatorBase)
+    {
+        var items = sm.Browse(src, "");
+        Assert.Equal("", sm.LastError);
+        Assert.Equal(new[] { "alpha", "Zeta", "a.mp4", "B.mkv" }, items.Select(i => i.Name));
+        Assert.Equal(new[] { true, true, false, false }, items.Select(i => i.IsFolder));
+        Assert.Equal(70000, items[3].Size);
+        Assert.Equal(locatorBase + "/B.mkv", items[3].Url);
+        var sub = sm.Browse(src, items[1].Path);
+        Assert.Equal("Zeta/z.mkv", Assert.Single(sub).Path);
+    }
+
+    static void AssertReadsAfterSeek(ScorpioPlayer2027Source src, ScorpioPlayer2027SourceItem item)
+    {
+        var ps = ScorpioPlayer2027ProtocolStream.Open(src, item, out string error);
+        Assert.True(ps != null, error);
+        using (ps)
+        {
+            Assert.Equal(70000, ps.Length);
+            ps.Seek(-4000, SeekOrigin.End);
+            var buf = new byte[4100];
+            Assert.Equal(4000, ps.Read(buf, 100, 4000));
+            Assert.Equal(Enumerable.Range(66000, 4000).Select(i => (byte)(i % 251)), buf.Skip(100).Take(4000));
+            Assert.Equal(0, ps.Read(buf, 0, 10));
+            Assert.Equal(70000, ps.Position);
+        }
+        Assert.Throws<ObjectDisposedException>(() => ps.Read(new byte[1], 0, 1));
+    }
+
+    [Fact]
+    public void SftpSourceValidatesBrowsesFoldersFirstAndPlaysAFileFromAnOffset()
+    {
+        RequireServer("SFTP", 2227);
+        var sm = new ScorpioPlayer2027SourceManager();
+        var src = Source("SFTP", "sftp://127.0.0.1:2227/srv/sp2027-media");
+        Assert.Equal(0, sm.Validate(src));
+        Assert.Equal(0, ScorpioPlayer2027Interop.sprch_validate(src.SettingsJson));
+        AssertRootListing(sm, src, "sftp://127.0.0.1:2227/srv/sp2027-media");
+        AssertReadsAfterSeek(src, sm.Browse(src, "").Single(i => i.Name == "B.mkv"));
+    }
+
+    [Fact]
+    public void SmbSourcesBrowseTheirShareAndPlayAFileFromAnOffset()
+    {
+        RequireServer("SMB", 4455);
+        var sm = new ScorpioPlayer2027SourceManager();
+        var smb2 = Source("SMB2", "smb://127.0.0.1:4455/media");
+        var smb3 = Source("SMB3", "smb://127.0.0.1:4455/media");
+        Assert.Equal(0, sm.Validate(smb2));
+        AssertRootListing(sm, smb3, "smb://127.0.0.1:4455/media");
+        AssertReadsAfterSeek(smb2, sm.Browse(smb2, "").Single(i => i.Name == "B.mkv"));
+    }
+
+    [Fact]
+    public void AWrongPasswordOrAnUnreachableHostGivesTheClientsReasonAndNoItems()
+    {
+        RequireServer("SFTP", 2227);
+        var sm = new ScorpioPlayer2027SourceManager();
+        var wrong = Source("SFTP", "sftp://127.0.0.1:2227/srv/sp2027-media", "not-the-password");
+        Assert.NotEqual(0, sm.Validate(wrong));
+        Assert.Contains("SFTP: login failed for sp2027", sm.LastError);
+        Assert.Empty(sm.Browse(wrong, ""));
+        Assert.Contains("login failed", sm.LastError);
+        Assert.Null(ScorpioPlayer2027ProtocolStream.Open(wrong, new ScorpioPlayer2027SourceItem { Name = "B.mkv", Path = "B.mkv" }, out string error));
+        Assert.StartsWith("SFTP connect failed: SFTP: login failed", error);
+
+        var missingFolder = Source("SFTP", "sftp://127.0.0.1:2227/srv/no-such-folder");
+        Assert.NotEqual(0, sm.Validate(missingFolder));
+        Assert.Contains("/srv/no-such-folder is not a folder", sm.LastError);
+
+        // Nothing listens on port 1 of loopback, and no NFS server runs here.
+        Assert.NotEqual(0, sm.Validate(Source("SFTP", "sftp://127.0.0.1:1/")));
+        Assert.Contains("cannot connect to 127.0.0.1:1", sm.LastError);
+        Assert.Empty(sm.Browse(Source("NFS", "nfs://127.0.0.1/export"), ""));
+        Assert.Contains("NFS: cannot mount 127.0.0.1:/export", sm.LastError);
+    }
+}
