@@ -21,6 +21,16 @@ public sealed class ScorpioPlayer2027Source
     /// </summary>
     public string Password { get; set; } = "";
 
+    private string? _operationName;
+    /// <summary>
+    /// Unless set, the engine route Validate and Browse take for this source's runtime type.
+    /// </summary>
+    public string OperationName
+    {
+        get => _operationName ?? RuntimeType switch { "SPFS" => "spfsc", "SMB2" or "SMB3" or "SFTP" or "NFS" => "spffa", _ => "sprch" };
+        set => _operationName = value;
+    }
+
     /// <summary>
     /// Leaves out credentials so the text can be shown or logged.
     /// </summary>
@@ -41,6 +51,8 @@ public sealed class ScorpioPlayer2027SourceItem
     public string Id { get; set; } = "";
     public string SizeText { get; set; } = "";
     public string SourceName { get; set; } = "";
+    /// <summary>The runtime type of the source the item came from.</summary>
+    public string RuntimeType { get; set; } = "";
     public string RawJson { get; set; } = "";
 
     /// <summary>

@@ -161,7 +161,7 @@ namespace WelnoVik
                     list.Add(new ScorpioPlayer2027SourceItem
                     {
                         Name = fname, Path = fname, IsFolder = true, Size = -1, Url = "", Id = "", Kind = 7,
-                        SizeText = "", SourceName = src.Name
+                        SizeText = "", SourceName = src.Name, RuntimeType = src.RuntimeType
                     });
                 }
                 LastItems.AddRange(list);
@@ -366,7 +366,7 @@ namespace WelnoVik
                     Name = name,
                     Path = info?.Value<string>("path") is string ip && ip.Length > 0 ? ip : JoinPath(path, name),
                     IsFolder = true, Size = sz, Url = "", Id = info?.Value<string>("id") ?? "", Kind = 7,
-                    SizeText = FormatSize(sz), SourceName = src.Name,
+                    SizeText = FormatSize(sz), SourceName = src.Name, RuntimeType = src.RuntimeType,
                     RawJson = info?.Value<string>("raw") ?? ""
                 });
             }
@@ -387,7 +387,7 @@ namespace WelnoVik
                     Url = info?.Value<string>("url") is string iu && iu.Length > 0 ? iu : UrlFor(src, path, name),
                     Id = ScorpioPlayer2027Interop.SpplfmItemId(i),
                     Kind = ScorpioPlayer2027Interop.spplfm_kind(i),
-                    SizeText = FormatSize(size), SourceName = src.Name,
+                    SizeText = FormatSize(size), SourceName = src.Name, RuntimeType = src.RuntimeType,
                     RawJson = info?.Value<string>("raw") ?? ""
                 });
             }
