@@ -3,11 +3,11 @@
 // message naming what is missing and the source's address.
 #pragma once
 #include <cstdlib>
-#include <cstring>
 #include <string>
 
 #include <nlohmann/json.hpp>
 
+#include "sp_str.h"
 #include "sp_tables.h"
 
 namespace sp {
@@ -22,8 +22,7 @@ inline int plain_fail(void* ctx, const char* settings_json, char** out_err) {
     auto j = nlohmann::json::parse(settings_json ? settings_json : "", nullptr, false);
     std::string where = j.is_object() ? j.value("FullUrl", j.value("UDN", j.value("ServerUrl", std::string()))) : "";
     last_error() = static_cast<const char*>(ctx) + (where.empty() ? "" : " (" + where + ")");
-    *out_err = static_cast<char*>(std::malloc(last_error().size() + 1));
-    std::memcpy(*out_err, last_error().c_str(), last_error().size() + 1);
+    *out_err = dup(last_error());
     return -1;
 }
 inline int plain_validate(void* ctx, const char* s, char**, char** err) { return plain_fail(ctx, s, err); }

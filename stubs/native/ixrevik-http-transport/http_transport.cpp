@@ -7,6 +7,7 @@
 #include <curl/curl.h>
 
 #include "sp_export.h"
+#include "sp_str.h"
 #include "sp_tables.h"
 
 namespace {
@@ -24,17 +25,10 @@ size_t on_header(char* p, size_t size, size_t n, void* out) {
     return size * n;
 }
 
-char* dup(const std::string& s, size_t* len = nullptr) {
-    char* p = static_cast<char*>(std::malloc(s.size() + 1));
-    std::memcpy(p, s.c_str(), s.size() + 1);
-    if (len) *len = s.size();
-    return p;
-}
-
 int http_send(ixr_http*, const ixr_http_req* rq, ixr_http_resp* rs) {
     std::memset(rs, 0, sizeof *rs);
     CURL* c = curl_easy_init();
-    if (!c || !rq || !rq->url) { rs->error = dup("no request"); if (c) curl_easy_cleanup(c); return -1; }
+    if (!c || !rq || !rq->url) { rs->error = sp::dup("no request"); if (c) curl_easy_cleanup(c); return -1; }
     std::string method = rq->method && *rq->method ? rq->method : "GET", body, head;
     char errbuf[CURL_ERROR_SIZE] = "";
     curl_slist* list = nullptr;
@@ -69,12 +63,13 @@ int http_send(ixr_http*, const ixr_http_req* rq, ixr_http_resp* rs) {
     curl_slist_free_all(list);
     curl_easy_cleanup(c);
     if (rc != CURLE_OK) {
-        rs->error = dup(std::string(curl_easy_strerror(rc)) + (*errbuf ? std::string(": ") + errbuf : ""));
+        rs->error = sp::dup(std::string(curl_easy_strerror(rc)) + (*errbuf ? std::string(": ") + errbuf : ""));
         return -1;
     }
     rs->status = (int)status;
-    rs->headers = dup(head);
-    rs->body = reinterpret_cast<uint8_t*>(dup(body, &rs->body_len));
+    rs->headers = sp::dup(head);
+    rs->body = reinterpret_cast<uint8_t*>(sp::dup(body));
+    rs->body_len = body.size();
     return 0;
 }
 

@@ -139,14 +139,8 @@ std::string unescape_xml(std::string s) {
     return s;
 }
 
-char* dup(const std::string& s) {
-    char* p = static_cast<char*>(std::malloc(s.size() + 1));
-    std::memcpy(p, s.c_str(), s.size() + 1);
-    return p;
-}
-
 int fail(char** out_err) {
-    *out_err = dup(t_error);
+    *out_err = sp::dup(t_error);
     return -1;
 }
 
@@ -180,7 +174,7 @@ int dav_list(void*, const char* settings_json, const char* folder_id, char** out
         items.push_back({{"name", rel.substr(rel.rfind('/') + 1)}, {"path", rel}, {"folder", is_folder}, {"size", size},
                          {"url", is_folder || !d.auth.empty() ? "" : url_of(d, rel, false)}});
     }
-    *out_json = dup(items.dump());
+    *out_json = sp::dup(items.dump());
     return 0;
 }
 
@@ -192,7 +186,7 @@ int dav_stream_url(void*, const char* settings_json, const char* entry_json, cha
     if (path.empty()) { t_error = "WebDAV entry has no path"; return fail(out_err); }
     json r = {{"url", url_of(d, path, false)}};
     if (!d.auth.empty()) r["headers"] = {{"Authorization", d.auth}};
-    *out_json = dup(r.dump());
+    *out_json = sp::dup(r.dump());
     return 0;
 }
 
