@@ -42,9 +42,10 @@ public class SourceWebDavTests
     const string Server = "http://127.0.0.1:18081/media", User = "sp2027", Pass = "webdav-test";
     static readonly byte[] Numbers = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Range(1, 60000).Select(i => i + "\n")));
 
-    public SourceWebDavTests()
+    public SourceWebDavTests() => HttpSourceEngines.Boot();
+
+    static void RequireServer()
     {
-        HttpSourceEngines.Boot();
         using var probe = new TcpClient();
         try { probe.Connect("127.0.0.1", 18081); }
         catch (SocketException) { Assert.Fail("the WebDAV test server is not running on 127.0.0.1:18081 (.ci/run starts it)"); }
@@ -61,6 +62,7 @@ public class SourceWebDavTests
     [Fact]
     public void AWebDavSourceValidatesAndBrowsesFoldersFirstThenFilesByName()
     {
+        RequireServer();
         var m = new ScorpioPlayer2027SourceManager();
         var src = Source("WEBDAV", Server);
         Assert.Equal(0, m.Validate(src));
@@ -81,6 +83,7 @@ public class SourceWebDavTests
     [InlineData("http://127.0.0.1:1/media", Pass, "unreachable")]
     public void AWrongPasswordOrAnUnreachableHostGivesTheReasonAndNoItems(string url, string password, string reason)
     {
+        RequireServer();
         var m = new ScorpioPlayer2027SourceManager();
         var src = Source("WEBDAV", url, password);
         Assert.NotEqual(0, m.Validate(src, out string why));
@@ -107,6 +110,7 @@ public class SourceWebDavTests
     [Fact]
     public void AResolvedWebDavItemStreamsTheRightBytesAtAnOffsetWithItsHeaders()
     {
+        RequireServer();
         var m = new ScorpioPlayer2027SourceManager();
         var src = Source("WEBDAV", Server);
         var item = m.Browse(src, "").Single(i => i.Name == "c d.mkv");
@@ -125,6 +129,7 @@ public class SourceWebDavTests
     [Fact]
     public void TheRangeStreamStopsAtTheEndAndFailsWithoutTheHeaders()
     {
+        RequireServer();
         string url = Server + "/c%20d.mkv";
         var auth = new Dictionary<string, string> { ["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(User + ":" + Pass)) };
         using (var s = new ScorpioPlayer2027HttpRangeStream(url, 4096, null, auth))
