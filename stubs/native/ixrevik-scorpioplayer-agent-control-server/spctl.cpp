@@ -2,6 +2,7 @@
 // an HTTP/1.1 server with REST under /api/v1 and MCP at /mcp, pairing codes and bearer tokens, that
 // answers every verb through the host's backend table (SpctlBackend in the C#).
 #include <atomic>
+#include <cctype>
 #include <chrono>
 #include <cstdint>
 #include <cstring>
@@ -367,7 +368,7 @@ std::string decode(const std::string& s) {
     std::string o;
     for (size_t i = 0; i < s.size(); ++i) {
         if (s[i] == '+') o += ' ';
-        else if (s[i] == '%' && i + 2 < s.size()) { o += (char)std::stoi(s.substr(i + 1, 2), nullptr, 16); i += 2; }
+        else if (s[i] == '%' && i + 2 < s.size() && std::isxdigit((unsigned char)s[i + 1]) && std::isxdigit((unsigned char)s[i + 2])) { o += (char)std::stoi(s.substr(i + 1, 2), nullptr, 16); i += 2; }
         else o += s[i];
     }
     return o;
