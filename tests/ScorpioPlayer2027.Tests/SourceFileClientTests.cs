@@ -1,5 +1,4 @@
 using System.Net.Sockets;
-using System.Runtime.InteropServices;
 using WelnoVik;
 using Xunit;
 
@@ -9,38 +8,14 @@ namespace ScorpioPlayer2027.Tests;
 // loopback sshd (port 2227) and smbd (port 4455, share "media") that .ci/run starts, both serving
 // /srv/sp2027-media to user sp2027: folders alpha/ and Zeta/ (holding z.mkv), files a.mp4 and
 // B.mkv (70000 bytes, byte i = i % 251).
+[Collection("Source engines")]
 public class SourceFileClientTests
 {
     const string User = "sp2027", Password = "sp2027-pass";
 
-    // The file-client tables, registered as the view model registers them at boot (VM.6.cs), with
-    // SMB3 as a byte copy under its own id and type. Registering again replaces, so no reset.
-    static readonly Lazy<bool> Registered = new(() =>
-    {
-        ScorpioPlayer2027Interop.spffa_register(ScorpioPlayer2027Interop.spsmbc_spffa_backend());
-        ScorpioPlayer2027Interop.spffa_register(Clone(ScorpioPlayer2027Interop.spsmb3c_spffa_backend(), 72, 8, "smb3"));
-        ScorpioPlayer2027Interop.spffa_register(ScorpioPlayer2027Interop.spsftpc_spffa_backend());
-        ScorpioPlayer2027Interop.spffa_register(ScorpioPlayer2027Interop.spnfsc_spffa_backend());
-        ScorpioPlayer2027Interop.sprch_register(ScorpioPlayer2027Interop.spsmbc_sprch_handler());
-        ScorpioPlayer2027Interop.sprch_register(Clone(ScorpioPlayer2027Interop.spsmb3c_sprch_handler(), 48, 0, "SMB3"));
-        ScorpioPlayer2027Interop.sprch_register(ScorpioPlayer2027Interop.spsftpc_sprch_handler());
-        ScorpioPlayer2027Interop.sprch_register(ScorpioPlayer2027Interop.spnfsc_sprch_get());
-        return true;
-    });
-
-    static IntPtr Clone(IntPtr table, int size, int at, string id)
-    {
-        IntPtr p = Marshal.AllocHGlobal(size);
-        byte[] b = new byte[size];
-        Marshal.Copy(table, b, 0, size);
-        Marshal.Copy(b, 0, p, size);
-        Marshal.WriteIntPtr(p, at, Marshal.StringToHGlobalAnsi(id));
-        return p;
-    }
-
     static ScorpioPlayer2027Source Source(string type, string url, string password = Password)
     {
-        _ = Registered.Value;
+        SourceEngines.Boot();
         var src = new ScorpioPlayer2027Source { Name = "ci-" + type, RuntimeType = type, ServerUrl = url, UserName = User, Password = password };
         src.SettingsJson = ScorpioPlayer2027SourceManager.BuildSettings(src);
         return src;

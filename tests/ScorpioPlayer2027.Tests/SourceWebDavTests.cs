@@ -5,36 +5,6 @@ using Xunit;
 
 namespace ScorpioPlayer2027.Tests;
 
-/// <summary>
-/// Wires the http io and the sprch handlers of the HTTP-based clients in the order the view model's
-/// boot does (ScorpioPlayer2027PageViewModel.6.cs, BootTemplatesAndSources), once per run.
-/// </summary>
-static class HttpSourceEngines
-{
-    static readonly Lazy<bool> Booted = new(() =>
-    {
-        IntPtr winHttp = ScorpioPlayer2027Interop.ixrevik_http_winhttp();
-        IntPtr http = ScorpioPlayer2027Interop.ixrevik_io_over_http(winHttp, IntPtr.Zero);
-        ScorpioPlayer2027Interop.sptf_set_io(http); ScorpioPlayer2027Interop.spfsc_set_io(http); ScorpioPlayer2027Interop.sprch_set_io(http);
-        ScorpioPlayer2027Interop.spfsc_bind_http(http, winHttp);
-        ScorpioPlayer2027Interop.spwd_bind_http(http, winHttp);
-        ScorpioPlayer2027Interop.spdmc_set_io(http);
-        ScorpioPlayer2027Interop.spjelly_set_io(http);
-        ScorpioPlayer2027Interop.spemby_set_io(http);
-        ScorpioPlayer2027Interop.sprch_reset();
-        ScorpioPlayer2027Interop.sprch_set_io(http);
-        ScorpioPlayer2027Interop.sprch_register_builtin();
-        ScorpioPlayer2027Interop.sprch_register(ScorpioPlayer2027Interop.spms3c_sprch());
-        ScorpioPlayer2027Interop.sprch_register(ScorpioPlayer2027Interop.spdmc_sprch());
-        ScorpioPlayer2027Interop.sprch_register(ScorpioPlayer2027Interop.spwd_sprch_get());
-        ScorpioPlayer2027Interop.sprch_register(ScorpioPlayer2027Interop.spjelly_sprch_get());
-        ScorpioPlayer2027Interop.sprch_register(ScorpioPlayer2027Interop.spemby_sprch_get());
-        return true;
-    });
-
-    public static void Boot() => _ = Booted.Value;
-}
-
 [Collection("Source engines")]
 public class SourceWebDavTests
 {
@@ -42,7 +12,7 @@ public class SourceWebDavTests
     const string Server = "http://127.0.0.1:18081/media", User = "sp2027", Pass = "webdav-test";
     static readonly byte[] Numbers = Encoding.ASCII.GetBytes(string.Concat(Enumerable.Range(1, 60000).Select(i => i + "\n")));
 
-    public SourceWebDavTests() => HttpSourceEngines.Boot();
+    public SourceWebDavTests() => SourceEngines.Boot();
 
     static void RequireServer()
     {

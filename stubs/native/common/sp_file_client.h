@@ -134,11 +134,6 @@ spffa_backend backend(const char* id) {
 }
 
 // ---- sprch handler: the same calls, answering in JSON; these items play as protocol streams ----
-inline char* dup(const std::string& s) {
-    char* p = static_cast<char*>(std::malloc(s.size() + 1));
-    std::memcpy(p, s.c_str(), s.size() + 1);
-    return p;
-}
 
 template <class P>
 int rch_validate(void*, const char* settings_json, char** out_json, char** out_err) {
