@@ -13,19 +13,7 @@ public class TemplateTests
     static readonly string Dir = AppPaths.InstalledLocation;
     const string Version = "2026.1015.1000.0";
 
-    /// <summary>ScorpioPlayer2027ShellHandlers.Catalogue (not in the build without the view model).</summary>
-    static readonly string[] Catalogue =
-    {
-        "LoopCommand", "SoundCommand", "PlaybackRateCommand", "StretchCommand", "FlipCommand",
-        "ToggleFullScreenModeCommand", "CompactOverlayCommand", "ScreenshotCommand", "OpenMediaInfoCommand",
-        "OpenHardwareInfoCommand", "OpenSettingsCommand", "CloseSubtitleCommand", "LoadSubtitleCommand",
-        "subtitles", "subItem", "SelectSubtitleCommand", "SelectSoundTrackCommand", "DecodeCommand",
-        "EffectCommand", "ToggleCommand", "Toggle2Command", "MiscCommand", "OpenCommand", "Misc2Command",
-        "OpenCCCommand", "LiveTranslateCommand", "LiveTranscriptCommand", "InteractiveCommand", "CastCommand",
-        "ExternalAudioCommand", "EncodingSubtitleCommand", "DeleteSubtitleCommand",
-        "ExportSubtitleTranslatedCommand", "DowloadSubtitleCommand", "SelectVLCSubtitleCommand",
-        "SetAudioDeviceCommand", "freeTransform", "preview",
-    };
+    static readonly string[] Catalogue = ScorpioPlayer2027ShellHandlers.Catalogue.Select(c => c.Name).ToArray();
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     delegate int SpnhFn(nint name, nint ctx);
