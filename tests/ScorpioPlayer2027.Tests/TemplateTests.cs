@@ -91,6 +91,8 @@ public class TemplateTests
         var ab = rows.Single(r => r.Node.Parameter == "Loop.ToggleAB");
         Assert.Equal(("loop", "loop_ab", "LoopCommand"), (ab.Page, ab.Node.Path, ab.Node.Handler));
         Assert.Single(rows, r => r.Node.IsSeparator);
+        // A row whose handler no other row uses is keyed by that handler: menu_invoke finds it by its code alone.
+        Assert.All(rows.GroupBy(r => r.Node.Handler).Where(g => g.Key.Length > 0 && g.Count() == 1), g => Assert.Equal(g.Key, g.Single().Node.Key));
     }
 
     [Fact]
