@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using WelnoVik;
 using Xunit;
@@ -134,6 +135,24 @@ public class TemplateTests
         r = new ScorpioPlayer2027TemplateSession().Invoke(row);
         Assert.Equal((-3, false, ""), (r.Code, r.Ok, r.Message));
         Assert.Equal(5, seen.Count);
+    }
+
+    [Fact]
+    public void ASettingsPageToggleIsTheMenuSettingItsMenuRowFlips()
+    {
+        // The view model's constructor builds WinUI objects; the toggle handler needs only its instance.
+        var vm = (ScorpioPlayer2027PageViewModel)RuntimeHelpers.GetUninitializedObject(typeof(ScorpioPlayer2027PageViewModel));
+        Assert.Equal(Catalogue.Length + 1, ScorpioPlayer2027ShellHandlers.Register(vm));
+        var menu = Render("playermenu.json", "");
+        foreach (var toggle in Render("settings.json", "").Nodes.Where(n => n.Type == "ToggleSwitch"))
+        {
+            string name = toggle.Key.Substring("menu.".Length);
+            Assert.True(ScorpioPlayer2027TemplateSession.SetValue(toggle.Key, "True"));
+            Assert.True(vm.MenuSetting(name));
+            var r = new ScorpioPlayer2027TemplateSession().Invoke(menu.Nodes.Single(n => n.Parameter == "Toggle." + name));
+            Assert.True(r.Ok, r.Message);
+            Assert.Equal("False", ScorpioPlayer2027TemplateSession.GetValue(toggle.Key, toggle.DefaultValue));
+        }
     }
 
     [Fact]
