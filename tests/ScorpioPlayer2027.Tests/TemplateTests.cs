@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using WelnoVik;
 using Xunit;
@@ -13,19 +14,7 @@ public class TemplateTests
     static readonly string Dir = AppPaths.InstalledLocation;
     const string Version = "2026.1015.1000.0";
 
-    /// <summary>ScorpioPlayer2027ShellHandlers.Catalogue (not in the build without the view model).</summary>
-    static readonly string[] Catalogue =
-    {
-        "LoopCommand", "SoundCommand", "PlaybackRateCommand", "StretchCommand", "FlipCommand",
-        "ToggleFullScreenModeCommand", "CompactOverlayCommand", "ScreenshotCommand", "OpenMediaInfoCommand",
-        "OpenHardwareInfoCommand", "OpenSettingsCommand", "CloseSubtitleCommand", "LoadSubtitleCommand",
-        "subtitles", "subItem", "SelectSubtitleCommand", "SelectSoundTrackCommand", "DecodeCommand",
-        "EffectCommand", "ToggleCommand", "Toggle2Command", "MiscCommand", "OpenCommand", "Misc2Command",
-        "OpenCCCommand", "LiveTranslateCommand", "LiveTranscriptCommand", "InteractiveCommand", "CastCommand",
-        "ExternalAudioCommand", "EncodingSubtitleCommand", "DeleteSubtitleCommand",
-        "ExportSubtitleTranslatedCommand", "DowloadSubtitleCommand", "SelectVLCSubtitleCommand",
-        "SetAudioDeviceCommand", "freeTransform", "preview",
-    };
+    static readonly string[] Catalogue = ScorpioPlayer2027ShellHandlers.Catalogue.Select(c => c.Name).ToArray();
 
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     delegate int SpnhFn(nint name, nint ctx);
@@ -103,6 +92,8 @@ public class TemplateTests
         var ab = rows.Single(r => r.Node.Parameter == "Loop.ToggleAB");
         Assert.Equal(("loop", "loop_ab", "LoopCommand"), (ab.Page, ab.Node.Path, ab.Node.Handler));
         Assert.Single(rows, r => r.Node.IsSeparator);
+        // A row whose handler no other row uses is keyed by that handler: menu_invoke finds it by its code alone.
+        Assert.All(rows.GroupBy(r => r.Node.Handler).Where(g => g.Key.Length > 0 && g.Count() == 1), g => Assert.Equal(g.Key, g.Single().Node.Key));
     }
 
     [Fact]
@@ -144,6 +135,24 @@ public class TemplateTests
         r = new ScorpioPlayer2027TemplateSession().Invoke(row);
         Assert.Equal((-3, false, ""), (r.Code, r.Ok, r.Message));
         Assert.Equal(5, seen.Count);
+    }
+
+    [Fact]
+    public void ASettingsPageToggleIsTheMenuSettingItsMenuRowFlips()
+    {
+        // The view model's constructor builds WinUI objects; the toggle handler needs only its instance.
+        var vm = (ScorpioPlayer2027PageViewModel)RuntimeHelpers.GetUninitializedObject(typeof(ScorpioPlayer2027PageViewModel));
+        Assert.Equal(Catalogue.Length + 1, ScorpioPlayer2027ShellHandlers.Register(vm));
+        var menu = Render("playermenu.json", "");
+        foreach (var toggle in Render("settings.json", "").Nodes.Where(n => n.Type == "ToggleSwitch"))
+        {
+            string name = toggle.Key.Substring("menu.".Length);
+            Assert.True(ScorpioPlayer2027TemplateSession.SetValue(toggle.Key, "True"));
+            Assert.True(vm.MenuSetting(name));
+            var r = new ScorpioPlayer2027TemplateSession().Invoke(menu.Nodes.Single(n => n.Parameter == "Toggle." + name));
+            Assert.True(r.Ok, r.Message);
+            Assert.Equal("False", ScorpioPlayer2027TemplateSession.GetValue(toggle.Key, toggle.DefaultValue));
+        }
     }
 
     [Fact]
