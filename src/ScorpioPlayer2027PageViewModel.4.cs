@@ -142,7 +142,7 @@ namespace WelnoVik
                     long nowLocalMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                     foreach (var f in localFilesSnapshot)
                     {
-                        var key = ScorpioPlayer2027Remember.KeyFor("local", FolderPath ?? "", f.Name);
+                        var key = ScorpioPlayer2027Remember.KeyFor("local", FolderName ?? "", f.Name);
                         // Dedup keys ignore case. A file whose key is already taken, or that
                         // produces no key, is skipped entirely, so it gets no lookup entry either.
                         if (string.IsNullOrEmpty(key) || !seenItemIds.Add(key)) continue;
