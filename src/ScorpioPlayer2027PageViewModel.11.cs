@@ -29,7 +29,8 @@ namespace WelnoVik
             if (src == null || item == null) return false;
             string rt = (src.RuntimeType ?? "").ToUpperInvariant();
             // explicit start position wins; otherwise resume a remembered position past 5s
-            double resumeExplicit = ScorpioPlayer2027Remember.GetResume(!string.IsNullOrEmpty(item.Id) ? item.Id : ScorpioPlayer2027Remember.KeyFor(rt.ToLowerInvariant(), src.Folder ?? "", item.Name));
+            string key = !string.IsNullOrEmpty(item.Id) ? item.Id : ScorpioPlayer2027Remember.KeyFor(rt.ToLowerInvariant(), src.Folder ?? "", item.Name);
+            double resumeExplicit = ScorpioPlayer2027Remember.GetResume(key);
             // A remembered position of 5 seconds or less starts from 0; startAtOverride wins even
             // when it is 0.
             double startAt = startAtOverride ?? (resumeExplicit > 5d ? resumeExplicit : 0d);
@@ -57,6 +58,7 @@ namespace WelnoVik
                 _activeStream = ps;
                 _usingOwnEngine = true;
                 _playingPath = rt.ToLowerInvariant() + "://" + src.Name + "/" + item.Path;
+                _sourceItemKey = (_playingPath, key);
                 await AdoptOpenSourceAsync(item.Name, startAt);
                 Log("netplay protocol stream: " + ps.ToString());
                 return true;
@@ -65,11 +67,20 @@ namespace WelnoVik
             // Anything that is not one of the protocol runtimes above goes through URL resolution
             // and plays with the resolved headers.
             if (_sourceManager.TryResolveStreamUrl(src, item, out url, out headers, out uerr))
+            {
+                // The url becomes the playing path, so this play's positions are kept under the
+                // item's key.
+                _sourceItemKey = (url, key);
                 return await PlayRemoteAsync(url, item.Name, viaStream, headers, startAt);
+            }
             await RunAtUIAsync(()=> StatusText = uerr);
             Log("netplay resolve url failed: " + uerr);
             return false;
         }
+
+        /// <summary>The playing path of the last source item played and the key its resume
+        /// positions and bookmarks are kept under; other plays key by folder and file name.</summary>
+        private (string Path, string Key) _sourceItemKey;
 
         // engine owns the opened source; adopt its metadata
         private async Task AdoptOpenSourceAsync(string name, double startAtSeconds)
@@ -128,23 +139,23 @@ namespace WelnoVik
         public void RememberPosition(double seconds)
         {
             if (string.IsNullOrEmpty(PlayingFile)) return;
-            ScorpioPlayer2027Remember.SetResume(ScorpioPlayer2027Remember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile), seconds);
+            ScorpioPlayer2027Remember.SetResume(_sourceItemKey.Path == _playingPath ? _sourceItemKey.Key : ScorpioPlayer2027Remember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile), seconds);
         }
         public string AddBookmark(double seconds, string label = "")
         {
             // With nothing playing no bookmark is stored and an empty key is returned.
             if (string.IsNullOrEmpty(PlayingFile)) return "";
-            string key = ScorpioPlayer2027Remember.AddBookmark(ScorpioPlayer2027Remember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile), seconds, label);
+            string key = ScorpioPlayer2027Remember.AddBookmark(_sourceItemKey.Path == _playingPath ? _sourceItemKey.Key : ScorpioPlayer2027Remember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile), seconds, label);
             Log($"bookmark {key} at {seconds:0.0}s");
             return key;
         }
         public string BookmarksJson()
         {
-            return ScorpioPlayer2027Remember.BookmarksJson(ScorpioPlayer2027Remember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile));
+            return ScorpioPlayer2027Remember.BookmarksJson(_sourceItemKey.Path == _playingPath ? _sourceItemKey.Key : ScorpioPlayer2027Remember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile));
         }
         public double ResumeForCurrent()
         {
-            return ScorpioPlayer2027Remember.GetResume(ScorpioPlayer2027Remember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile));
+            return ScorpioPlayer2027Remember.GetResume(_sourceItemKey.Path == _playingPath ? _sourceItemKey.Key : ScorpioPlayer2027Remember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile));
         }
 
         private static readonly string _logPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "scorpioplayer2027-debug.log");
