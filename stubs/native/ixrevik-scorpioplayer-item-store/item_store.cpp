@@ -51,6 +51,18 @@ json* find(int scope, const char* c, const char* k) {
     return &(*con)[k];
 }
 
+// Writes every scope through the backend (or to the memory blobs); g_lock is held.
+int save() {
+    int rc = 0;
+    for (int scope = 0; scope < 2; scope++) {
+        std::string blob = g_scopes[scope].dump();
+        if (!g_backend) g_memory[scope] = blob;
+        else if (g_backend->save(g_backend->ctx, scope, blob.c_str(), blob.size()) != 0)
+            rc = fail("backend save failed for scope " + std::to_string(scope));
+    }
+    return rc;
+}
+
 int put(int scope, const char* c, const char* k, json v) {
     json* con = container(scope, c, true);
     if (!con || !k) return fail("a scope 0 or 1, a container and a key are required");
@@ -100,14 +112,7 @@ SP_EXPORT int spis_load() {
 
 SP_EXPORT int spis_save() {
     std::lock_guard<std::mutex> g(g_lock);
-    int rc = 0;
-    for (int scope = 0; scope < 2; scope++) {
-        std::string blob = g_scopes[scope].dump();
-        if (!g_backend) g_memory[scope] = blob;
-        else if (g_backend->save(g_backend->ctx, scope, blob.c_str(), blob.size()) != 0)
-            rc = fail("backend save failed for scope " + std::to_string(scope));
-    }
-    return rc;
+    return save();
 }
 
 SP_EXPORT int spis_set_str(int scope, const char* c, const char* k, const char* v) {
@@ -169,6 +174,8 @@ SP_EXPORT const char* spis_bookmark_add_point(const char* media, int64_t ms, con
     std::string key;
     for (size_t n = con.size() + 1; key.empty() || con.contains(key); n++) key = std::string(media) + "#" + std::to_string(n);
     con[key] = {{"media", media}, {"type", 0}, {"start_ms", ms}, {"label", label ? label : ""}};
+    // Its callers save nothing after adding a bookmark, so it is saved here.
+    save();
     return sp::ret(key);
 }
 
