@@ -79,6 +79,7 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
             {
                 Files.Clear(); foreach (var f in list) Files.Add(f);
                 SelectedFile = list.Count > 0 ? list[0] : null;
+                HasFiles = list.Count > 0;
             });
             Log($"list: {list.Count} video file(s) in {folder.Path}");
         }
