@@ -257,17 +257,10 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
         RefreshAgentPanel();
     }
 
-    private void HandleAgentTcp(string rest) => _ = Task.Run(async () =>
-    {
-        await RunAtUIAsync(() =>
-        {
-            TemplateVisible = false; HomeVisible = false; AgentVisible = true;
-            // Playback is paused on the UI thread when the agent panel is forced open, and any
-            // failure while pausing is ignored.
-            try { if (_mediaPlayer?.PlaybackSession is { } s && s.PlaybackState == MediaPlaybackState.Playing) _mediaPlayer.Pause(); } catch { }
-            StatusText = "agent control unavailable (engine bundle missing)";
-        });
-    });
+    // The debug line's words go to the script-side "agent" verb (status, start, stop, pair,
+    // show), which broadcasts the agent's status back over the debug server.
+    private void HandleAgentTcp(string rest) => _ = Task.Run(() =>
+        HandleScorpioPlayer2027Async(new AgentRequest(new JObject { ["args"] = rest }), "agent"));
 
     // ---- agent-control action implementations ----
 
