@@ -151,6 +151,8 @@ namespace WelnoVik
                     Task.Run(async () =>
                     {
                         await ReadFolderAsync(p);
+                        // Answered with the listing, as `list` reports it.
+                        HandleTcpCommand("list");
                     });
                     return;
                 }
@@ -164,6 +166,8 @@ namespace WelnoVik
                         // valid index the current file starts again.
                         if (idx >= 0 && idx < Files.Count) await PlayPathAsync(Files[idx].Path, Files[idx].Name);
                         else if (!string.IsNullOrEmpty(_playingPath)) await PlayPathAsync(_playingPath, PlayingFile);
+                        // Answered with the player state, as `state` reports it.
+                        HandleTcpCommand("state");
                     });
                     return;
                 }
