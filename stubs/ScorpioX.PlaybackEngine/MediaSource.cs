@@ -68,6 +68,9 @@ public sealed class MediaSource
     // the other one plays.
     private readonly WinMediaSource _info, _play;
     private readonly MediaSourceConfig _config;
+    // Stream indices run over the whole source as a container numbers them: the video tracks, then the audio
+    // tracks, then the timed metadata tracks (subtitles and chapters).
+    private readonly int _firstAudio, _firstTimed;
     private MediaPlaybackItem? _item;
     private TimeSpan _subtitleDelay;
     private int _primarySubtitle = -1;
@@ -87,21 +90,23 @@ public sealed class MediaSource
     {
         _info = info; _play = play; _config = config;
         var probe = new MediaPlaybackItem(info);
+        _firstAudio = probe.VideoTracks.Count;
+        _firstTimed = _firstAudio + probe.AudioTracks.Count;
         Duration = info.Duration ?? TimeSpan.Zero;
         VideoCodecName = probe.VideoTracks.Count > 0 ? probe.VideoTracks[0].GetEncodingProperties().Subtype : null;
         var audio = probe.AudioTracks;
         AudioStreams = audio.Select((a, i) => new AudioStreamInfo
         {
-            StreamIndex = i, IsDefault = i == audio.SelectedIndex, Language = a.Language,
+            StreamIndex = _firstAudio + i, IsDefault = i == audio.SelectedIndex, Language = a.Language,
             CodecName = a.GetEncodingProperties().Subtype, Channels = (int)a.GetEncodingProperties().ChannelCount,
         }).ToList();
-        int selected = config.AudioStreamIndex >= 0 && config.AudioStreamIndex < audio.Count ? config.AudioStreamIndex : Math.Max(audio.SelectedIndex, 0);
+        int wanted = config.AudioStreamIndex - _firstAudio;
+        int selected = wanted >= 0 && wanted < audio.Count ? wanted : Math.Max(audio.SelectedIndex, 0);
         AudioCodecName = selected < AudioStreams.Count ? AudioStreams[selected].CodecName : null;
-        // Stream indices are positions in the item's timed metadata tracks, where chapters come too.
         var timed = probe.TimedMetadataTracks;
         SubtitleStreams = timed.Select((t, i) => (t.TimedMetadataKind, t.Language, i))
             .Where(t => t.TimedMetadataKind is TimedMetadataKind.Subtitle or TimedMetadataKind.Caption or TimedMetadataKind.ImageSubtitle)
-            .Select(t => new SubtitleStreamInfo { StreamIndex = t.i, Language = t.Language, IsImageType = t.TimedMetadataKind == TimedMetadataKind.ImageSubtitle })
+            .Select(t => new SubtitleStreamInfo { StreamIndex = _firstTimed + t.i, Language = t.Language, IsImageType = t.TimedMetadataKind == TimedMetadataKind.ImageSubtitle })
             .ToList();
         Chapters = timed.Where(t => t.TimedMetadataKind == TimedMetadataKind.Chapter)
             .SelectMany(t => t.Cues.OfType<ChapterCue>())
@@ -143,12 +148,13 @@ public sealed class MediaSource
     private MediaPlaybackItem Adopt(MediaPlaybackItem item)
     {
         _item = item;
-        if (_config.AudioStreamIndex >= 0 && _config.AudioStreamIndex < item.AudioTracks.Count)
-            item.AudioTracks.SelectedIndex = _config.AudioStreamIndex;
+        int audio = _config.AudioStreamIndex - _firstAudio;
+        if (audio >= 0 && audio < item.AudioTracks.Count)
+            item.AudioTracks.SelectedIndex = audio;
         for (int i = 0; i < item.TimedMetadataTracks.Count; i++)
         {
             int index = i;
-            item.TimedMetadataTracks[i].CueEntered += (_, e) => OnCue(index, e.Cue);
+            item.TimedMetadataTracks[i].CueEntered += (_, e) => OnCue(_firstTimed + index, e.Cue);
         }
         PrimarySubtitleIndex = _primarySubtitle;
         return item;
@@ -175,7 +181,7 @@ public sealed class MediaSource
             // Windows raises cues only for a track the application presents; the others stay off.
             var tracks = _item?.TimedMetadataTracks;
             for (int i = 0; tracks is not null && i < tracks.Count; i++)
-                tracks.SetPresentationMode((uint)i, i == value ? TimedMetadataTrackPresentationMode.ApplicationPresented : TimedMetadataTrackPresentationMode.Disabled);
+                tracks.SetPresentationMode((uint)i, _firstTimed + i == value ? TimedMetadataTrackPresentationMode.ApplicationPresented : TimedMetadataTrackPresentationMode.Disabled);
         }
     }
 
