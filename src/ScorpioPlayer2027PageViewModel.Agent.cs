@@ -257,17 +257,11 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
         RefreshAgentPanel();
     }
 
-    private void HandleAgentTcp(string rest) => _ = Task.Run(async () =>
-    {
-        await RunAtUIAsync(() =>
-        {
-            TemplateVisible = false; HomeVisible = false; AgentVisible = true;
-            // Playback is paused on the UI thread when the agent panel is forced open, and any
-            // failure while pausing is ignored.
-            try { if (_mediaPlayer?.PlaybackSession is { } s && s.PlaybackState == MediaPlaybackState.Playing) _mediaPlayer.Pause(); } catch { }
-            StatusText = "agent control unavailable (engine bundle missing)";
-        });
-    });
+    /// <summary>
+    /// Debug line "agent [status|start k=v ...|stop|pair|show]": the rest of the line goes to the
+    /// command set's "agent" case as its args, which answers over the debug socket.
+    /// </summary>
+    private void HandleAgentTcp(string rest) => _ = Task.Run(() => HandleScorpioPlayer2027Async(new AgentRequest(new JObject { ["args"] = rest }), "agent"));
 
     // ---- agent-control action implementations ----
 
