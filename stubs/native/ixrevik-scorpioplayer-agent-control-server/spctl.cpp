@@ -18,6 +18,7 @@
 #include "sp_str.h"
 
 #if defined(_WIN32)
+#define NOMINMAX   // windows.h would turn std::min into its min macro
 #include <winsock2.h>
 #include <ws2tcpip.h>
 typedef SOCKET sock_t;
