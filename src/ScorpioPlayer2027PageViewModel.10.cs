@@ -49,26 +49,17 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase {
 
             if (opened) {
                 _usingOwnEngine = true;
-                VideoCodecName = _playback.VideoCodec;
-                AudioCodecName = _playback.AudioCodec;
-                DurationSeconds = _playback.Duration.TotalSeconds;
                 var audioList = new List<ScorpioPlayer2027Track>(_playback.AudioTracks);
                 var subList = new List<ScorpioPlayer2027Track>(_playback.SubtitleTracks);
                 var chapterList = new List<string>(_playback.Chapters);
                 int selectedAudio = _playback.SelectedAudioIndex;
                 int selectedSub = _playback.PrimarySubtitleIndex;
-                // Maps engine stream indices to list positions. -1 means the selected stream is
-                // not in the list.
-                int audioIdx = audioList.FindIndex(t => t.StreamIndex == selectedAudio);
-                int subIdx = subList.FindIndex(t => t.StreamIndex == selectedSub);
-                // Turns subtitles off only when the file has any, and sets subIdx to -1 so the
-                // menu shows the off entry.
-                if (MenuSetting("DisableSubtitleAutoSelectFeature") && subList.Count > 0) {
+                // Turns subtitles off only when the file has any; the engine then reports no
+                // selected subtitle, so the menu shows the off entry.
+                if (MenuSetting("DisableSubtitleAutoSelectFeature") && subList.Count > 0)
                     _playback.SelectSubtitle(-1);
-                    subIdx = -1;
-                }
-                // This UI's track lists, selections and media player take the opened item the
-                // same way a stream opened for a source item does.
+                // This UI's codecs, duration, track lists, selections and media player take the
+                // opened item the same way a stream opened for a source item does.
                 await AdoptOpenSourceAsync(name, startAtSeconds);
 
                 Log($"play (engine): {path} audio={selectedAudio} sub={selectedSub} " +
