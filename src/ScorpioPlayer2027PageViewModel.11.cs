@@ -82,6 +82,9 @@ namespace WelnoVik
         /// positions and bookmarks are kept under; other plays key by folder and file name.</summary>
         private (string Path, string Key) _sourceItemKey;
 
+        /// <summary>The key the playing file's resume position and bookmarks are kept under.</summary>
+        private string PlayingKey => _sourceItemKey.Path == _playingPath ? _sourceItemKey.Key : ScorpioPlayer2027Remember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile);
+
         // engine owns the opened source; adopt its metadata
         private async Task AdoptOpenSourceAsync(string name, double startAtSeconds)
         {
@@ -139,23 +142,23 @@ namespace WelnoVik
         public void RememberPosition(double seconds)
         {
             if (string.IsNullOrEmpty(PlayingFile)) return;
-            ScorpioPlayer2027Remember.SetResume(_sourceItemKey.Path == _playingPath ? _sourceItemKey.Key : ScorpioPlayer2027Remember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile), seconds);
+            ScorpioPlayer2027Remember.SetResume(PlayingKey, seconds);
         }
         public string AddBookmark(double seconds, string label = "")
         {
             // With nothing playing no bookmark is stored and an empty key is returned.
             if (string.IsNullOrEmpty(PlayingFile)) return "";
-            string key = ScorpioPlayer2027Remember.AddBookmark(_sourceItemKey.Path == _playingPath ? _sourceItemKey.Key : ScorpioPlayer2027Remember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile), seconds, label);
+            string key = ScorpioPlayer2027Remember.AddBookmark(PlayingKey, seconds, label);
             Log($"bookmark {key} at {seconds:0.0}s");
             return key;
         }
         public string BookmarksJson()
         {
-            return ScorpioPlayer2027Remember.BookmarksJson(_sourceItemKey.Path == _playingPath ? _sourceItemKey.Key : ScorpioPlayer2027Remember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile));
+            return ScorpioPlayer2027Remember.BookmarksJson(PlayingKey);
         }
         public double ResumeForCurrent()
         {
-            return ScorpioPlayer2027Remember.GetResume(_sourceItemKey.Path == _playingPath ? _sourceItemKey.Key : ScorpioPlayer2027Remember.KeyFor(_playingPath.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? "http" : "local", FolderName, PlayingFile));
+            return ScorpioPlayer2027Remember.GetResume(PlayingKey);
         }
 
         private static readonly string _logPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "scorpioplayer2027-debug.log");
