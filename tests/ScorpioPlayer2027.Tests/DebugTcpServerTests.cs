@@ -16,13 +16,12 @@ public class DebugTcpServerTests
         return port;
     }
 
-    [Fact]
-    public async Task AnswersPingStatusAndHandsOtherLinesToTheCommandCallback()
+    // Starts a server on a free port with these callbacks, connects as a client, reads the
+    // greeting and holds the conversation.
+    static async Task TalkAsync(Func<string, int> sendMessage, Func<int> isBusy, Func<StreamReader, StreamWriter, Task> conversation)
     {
-        var received = new List<string>();
-        int busy = 0;
         int port = FreePort();
-        var server = new DebugTcpServer(port, line => { lock (received) received.Add(line); return 7; }, () => busy);
+        var server = new DebugTcpServer(port, sendMessage, isBusy);
         server.Start();
         try
         {
@@ -31,7 +30,18 @@ public class DebugTcpServerTests
             using var reader = new StreamReader(client.GetStream());
             using var writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
             Assert.Contains("connected", await reader.ReadLineAsync());
+            await conversation(reader, writer);
+        }
+        finally { server.Stop(); }
+    }
 
+    [Fact]
+    public async Task AnswersPingStatusAndHandsOtherLinesToTheCommandCallback()
+    {
+        var received = new List<string>();
+        int busy = 0;
+        await TalkAsync(line => { lock (received) received.Add(line); return 7; }, () => busy, async (reader, writer) =>
+        {
             await writer.WriteLineAsync("ping");
             Assert.Equal("PONG", await reader.ReadLineAsync());
 
@@ -47,28 +57,18 @@ public class DebugTcpServerTests
 
             await writer.WriteLineAsync("QUIT");
             Assert.Null(await reader.ReadLineAsync());
-        }
-        finally { server.Stop(); }
+        });
     }
 
     [Fact]
     public async Task ACallbackExceptionComesBackAsAnEscapedErrorLine()
     {
-        int port = FreePort();
-        var server = new DebugTcpServer(port, _ => throw new InvalidOperationException("bad \"arg\""), null!);
-        server.Start();
-        try
+        await TalkAsync(_ => throw new InvalidOperationException("bad \"arg\""), null!, async (reader, writer) =>
         {
-            using var client = new TcpClient();
-            await client.ConnectAsync(IPAddress.Loopback, port);
-            using var reader = new StreamReader(client.GetStream());
-            using var writer = new StreamWriter(client.GetStream()) { AutoFlush = true };
-            await reader.ReadLineAsync();
             await writer.WriteLineAsync("boom");
             Assert.Equal("{\"type\":\"error\",\"content\":\"bad \\\"arg\\\"\"}", await reader.ReadLineAsync());
             await writer.WriteLineAsync("STATUS");
             Assert.Equal("{\"type\":\"status\",\"busy\":false}", await reader.ReadLineAsync());
-        }
-        finally { server.Stop(); }
+        });
     }
 }
