@@ -102,7 +102,9 @@ namespace WelnoVik
             {
                 VideoCodecName = _playback.VideoCodec; AudioCodecName = _playback.AudioCodec;
                 DurationSeconds = _playback.Duration.TotalSeconds;
-                AudioTracks.Clear(); foreach (var t in audioList) AudioTracks.Add(t);
+                // The audio combo follows AudioTrackIndex one way. The index is cleared with the
+                // list, so the index set below reaches the combo even when it is the same number.
+                AudioTrackIndex = -1; AudioTracks.Clear(); foreach (var t in audioList) AudioTracks.Add(t);
                 SubtitleTracks.Clear();
                 // The "off" entry is only added when real subtitles exist, which shifts every
                 // subtitle index by one in SubtitleTracks.
