@@ -24,6 +24,8 @@ public class TemplateTests
     {
         Assert.Equal(0, ScorpioPlayer2027Interop.sptpl_init());
         Assert.Equal(0, ScorpioPlayer2027Interop.spnh_init());
+        // Settings go to the item store's files, as at the view model's boot.
+        Assert.Equal(0, ScorpioPlayer2027ItemStoreBackend.Install());
         Assert.Equal(2, ScorpioPlayer2027Templates.LoadBundle(File.ReadAllBytes(Path.Combine(Dir, "runtimetemplatebundle.txt")), out _, out _));
         Assert.True(ScorpioPlayer2027Templates.EnsurePlayerMenu(File.ReadAllText(Path.Combine(Dir, "playermenu.json"))));
         ScorpioPlayer2027Templates.ConfigureContext(ScorpioPlayer2027Interop.SptplLanguage(), Version);
@@ -153,6 +155,10 @@ public class TemplateTests
             Assert.True(r.Ok, r.Message);
             Assert.Equal("False", ScorpioPlayer2027TemplateSession.GetValue(toggle.Key, toggle.DefaultValue));
         }
+        // What the menu flipped is in the files a fresh load (the next start) reads.
+        Assert.Equal(0, ScorpioPlayer2027Interop.spis_load());
+        Assert.All(Render("settings.json", "").Nodes.Where(n => n.Type == "ToggleSwitch"),
+            toggle => Assert.Equal("False", ScorpioPlayer2027TemplateSession.GetValue(toggle.Key, "unsaved")));
     }
 
     [Fact]

@@ -51,10 +51,11 @@ json* find(int scope, const char* c, const char* k) {
     return &(*con)[k];
 }
 
-// Writes every scope through the backend (or to the memory blobs); g_lock is held.
-int save() {
+// Writes the scope (-1: every scope) through the backend (or to the memory blobs); g_lock is held.
+int save(int only = -1) {
     int rc = 0;
     for (int scope = 0; scope < 2; scope++) {
+        if (only >= 0 && scope != only) continue;
         std::string blob = g_scopes[scope].dump();
         if (!g_backend) g_memory[scope] = blob;
         else if (g_backend->save(g_backend->ctx, scope, blob.c_str(), blob.size()) != 0)
@@ -67,7 +68,9 @@ int put(int scope, const char* c, const char* k, json v) {
     json* con = container(scope, c, true);
     if (!con || !k) return fail("a scope 0 or 1, a container and a key are required");
     (*con)[k] = std::move(v);
-    return 0;
+    // Its callers save nothing after a set (a setting from the Settings page or the player menu),
+    // so the scope is saved here.
+    return save(scope);
 }
 
 }  // namespace
@@ -147,7 +150,7 @@ SP_EXPORT int spis_remove(int scope, const char* c, const char* k) {
     std::lock_guard<std::mutex> g(g_lock);
     if (!find(scope, c, k)) return -1;
     container(scope, c, false)->erase(k);
-    return 0;
+    return save(scope);
 }
 
 SP_EXPORT int spis_key_count(int scope, const char* c) {
@@ -175,7 +178,7 @@ SP_EXPORT const char* spis_bookmark_add_point(const char* media, int64_t ms, con
     for (size_t n = con.size() + 1; key.empty() || con.contains(key); n++) key = std::string(media) + "#" + std::to_string(n);
     con[key] = {{"media", media}, {"type", 0}, {"start_ms", ms}, {"label", label ? label : ""}};
     // Its callers save nothing after adding a bookmark, so it is saved here.
-    save();
+    save(1);
     return sp::ret(key);
 }
 
