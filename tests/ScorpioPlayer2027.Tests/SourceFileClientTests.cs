@@ -6,8 +6,8 @@ namespace ScorpioPlayer2027.Tests;
 
 // SMB2 / SMB3 / SFTP / NFS sources through the source manager and the protocol stream, against the
 // loopback sshd (port 2227) and smbd (port 4455, share "media") that .ci/run starts, both serving
-// /srv/sp2027-media to user sp2027: folders alpha/ and Zeta/ (holding z.mkv), files a.mp4 and
-// B.mkv (70000 bytes, byte i = i % 251).
+// /srv/sp2027-media to user sp2027: folders alpha/ (holding "My Trip 旅行/trip.mkv") and Zeta/
+// (holding z.mkv), files a.mp4 and B.mkv (70000 bytes, byte i = i % 251).
 [Collection("Source engines")]
 public class SourceFileClientTests
 {
@@ -66,6 +66,16 @@ public class SourceFileClientTests
         Assert.Equal(0, ScorpioPlayer2027Interop.sprch_validate(src.SettingsJson));
         AssertRootListing(sm, src, "sftp://127.0.0.1:2227/srv/sp2027-media");
         AssertReadsAfterSeek(src, sm.Browse(src, "").Single(i => i.Name == "B.mkv"));
+
+        // A folder with a space and a non-ASCII letter: the settings keep its path escaped.
+        var trip = Source("SFTP", "sftp://127.0.0.1:2227/srv/sp2027-media/alpha/My Trip 旅行");
+        var listed = sm.Browse(trip, "");
+        Assert.Equal("", sm.LastError);
+        var clip = Assert.Single(listed);
+        Assert.Equal("trip.mkv", clip.Name);
+        using var ps = ScorpioPlayer2027ProtocolStream.Open(trip, clip, out string error);
+        Assert.True(ps != null, error);
+        Assert.Equal("clip\n", new StreamReader(ps).ReadToEnd());
     }
 
     [Fact]

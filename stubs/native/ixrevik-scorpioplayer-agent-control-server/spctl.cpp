@@ -1,6 +1,7 @@
 // Stand-in for the maker's agent control server engine (ixrevik-scorpioplayer-agent-control-server):
 // an HTTP/1.1 server with REST under /api/v1 and MCP at /mcp, pairing codes and bearer tokens, that
 // answers every verb through the host's backend table (SpctlBackend in the C#).
+#include <algorithm>
 #include <atomic>
 #include <cctype>
 #include <chrono>
@@ -365,14 +366,10 @@ Resp mcp(Server* s, const std::string& body) {
     return {200, dumps(r)};
 }
 
-std::string decode(const std::string& s) {
-    std::string o;
-    for (size_t i = 0; i < s.size(); ++i) {
-        if (s[i] == '+') o += ' ';
-        else if (s[i] == '%' && i + 2 < s.size() && std::isxdigit((unsigned char)s[i + 1]) && std::isxdigit((unsigned char)s[i + 2])) { o += (char)std::stoi(s.substr(i + 1, 2), nullptr, 16); i += 2; }
-        else o += s[i];
-    }
-    return o;
+// A query part: '+' is a space, then the %XX escapes.
+std::string decode(std::string s) {
+    std::replace(s.begin(), s.end(), '+', ' ');
+    return sp::percent_decode(s);
 }
 
 Resp handle(Server* s, const Req& r) {

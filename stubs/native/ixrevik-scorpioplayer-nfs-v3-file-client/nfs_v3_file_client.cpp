@@ -18,7 +18,7 @@ struct Nfs {
     };
 
     static Conn* connect(const nlohmann::json& s, std::string& err) {
-        std::string host = sp::str(s, "HostName"), exp = "/" + sp::trim_slashes(sp::str(s, "Path").c_str());
+        std::string host = sp::str(s, "HostName"), exp = "/" + sp::trim_slashes(sp::percent_decode(sp::str(s, "Path")).c_str());
         if (host.empty()) { err = "no HostName in the settings"; return nullptr; }
         auto* c = new Conn{nfs_init_context(), "nfs://" + host + (exp == "/" ? "" : exp)};
         if (!c->nfs) { err = "cannot start libnfs"; delete c; return nullptr; }

@@ -27,7 +27,7 @@ struct Sftp {
         long timeout = 5;
         bool no = false;
         auto* c = new Conn{ssh_new(), nullptr, "sftp://" + host + (port != 22 ? ":" + std::to_string(port) : ""),
-                           "/" + sp::trim_slashes(sp::str(s, "Path").c_str())};
+                           "/" + sp::trim_slashes(sp::percent_decode(sp::str(s, "Path")).c_str())};
         ssh_options_set(c->ssh, SSH_OPTIONS_HOST, host.c_str());
         ssh_options_set(c->ssh, SSH_OPTIONS_PORT, &port);
         ssh_options_set(c->ssh, SSH_OPTIONS_USER, user.c_str());
@@ -115,7 +115,8 @@ SP_EXPORT void* spsftpc_sprch_handler() { return &g_handler; }
 SP_EXPORT const char* spsftpc_last_error() { return sp::ret(sp::last_error()); }
 SP_EXPORT int spsftpc_connect_json(const char* settings_json) { return sp::connect_json<Sftp>(settings_json); }
 SP_EXPORT void spsftpc_disconnect() { sp::disconnect<Sftp>(); }
-SP_EXPORT int spsftpc_open(const char* path) { return sp::open_file<Sftp>(path ? path : ""); }
+// The path is the settings' (escaped) Path joined with the item's: decoded as the settings' Path is.
+SP_EXPORT int spsftpc_open(const char* path) { return sp::open_file<Sftp>(sp::percent_decode(path ? path : "")); }
 SP_EXPORT int64_t spsftpc_size(int h) { return sp::file_size<Sftp>(h); }
 SP_EXPORT int spsftpc_read_at(int h, int64_t off, void* buf, int len) { return sp::read_at<Sftp>(h, off, buf, len); }
 SP_EXPORT void spsftpc_close(int h) { sp::close_file<Sftp>(h); }

@@ -27,17 +27,6 @@ struct Dav {
     std::string origin, base, auth;
 };
 
-std::string decode(const std::string& s) {
-    std::string out;
-    for (size_t i = 0; i < s.size(); ++i) {
-        if (s[i] == '%' && i + 2 < s.size() && std::isxdigit((unsigned char)s[i + 1]) && std::isxdigit((unsigned char)s[i + 2])) {
-            out += (char)std::strtol(s.substr(i + 1, 2).c_str(), nullptr, 16);
-            i += 2;
-        } else out += s[i];
-    }
-    return out;
-}
-
 std::string encode(const std::string& s) {
     static const char* hex = "0123456789ABCDEF";
     std::string out;
@@ -77,7 +66,7 @@ bool parse_settings(const char* settings_json, Dav& d) {
     if (scheme == std::string::npos) { t_error = "WebDAV source has no http(s) ServerUrl"; return false; }
     size_t slash = url.find('/', scheme + 3);
     d.origin = url.substr(0, slash);
-    std::string path = trim_slashes(decode(j.value("Path", slash == std::string::npos ? std::string() : url.substr(slash))));
+    std::string path = trim_slashes(sp::percent_decode(j.value("Path", slash == std::string::npos ? std::string() : url.substr(slash))));
     d.base = path.empty() ? "/" : "/" + path + "/";
     std::string user = j.value("UserName", std::string()), pass = j.value("Password", std::string());
     d.auth = user.empty() ? "" : "Basic " + base64(user + ":" + pass);
@@ -162,7 +151,7 @@ int dav_list(void*, const char* settings_json, const char* folder_id, char** out
     for (const std::string& r : elements(body, "response")) {
         auto hrefs = elements(r, "href");
         if (hrefs.empty()) continue;
-        std::string path = decode(unescape_xml(hrefs[0]));
+        std::string path = sp::percent_decode(unescape_xml(hrefs[0]));
         size_t scheme = path.find("://");
         if (scheme != std::string::npos) path = path.substr(std::min(path.find('/', scheme + 3), path.size()));
         if (path.compare(0, d.base.size(), d.base) != 0 && path + "/" != d.base) continue;
