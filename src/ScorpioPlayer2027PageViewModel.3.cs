@@ -346,9 +346,9 @@ namespace WelnoVik
                     }));
                     return;
                 }
-                if (lower.StartsWith("tpl "))
+                if (lower == "tpl" || lower.StartsWith("tpl "))
                 {
-                    var arg = msg.Substring(4).Trim();
+                    var arg = msg.Substring(3).Trim();
                     var tmpl = "settings.json"; var page = "";
                     var sp = arg.IndexOf(' ');
                     if (sp < 0) { if (arg.Length > 0) tmpl = arg; }
@@ -706,14 +706,14 @@ namespace WelnoVik
                             }));
                             return;
                         }
-                        var resolved = await ScorpioPlayer2027.Services.ScorpioPlayer2027SourceAccessor.ResolvePlayableAsync(itemDto, srcDto);
-                        var server = resolved.Server;
-                        var connection = server.CreateConnection();
                         Windows.Media.Casting.CastingConnectionErrorStatus error = default;
                         var connected = false;
-                        connection.ErrorOccurred += (_, e) => error = e.ErrorStatus;
                         try
                         {
+                            var resolved = await ScorpioPlayer2027.Services.ScorpioPlayer2027SourceAccessor.ResolvePlayableAsync(itemDto, srcDto);
+                            var server = resolved.Server;
+                            var connection = server.CreateConnection();
+                            connection.ErrorOccurred += (_, e) => error = e.ErrorStatus;
                             var res = await ScorpioPlayer2027Playback.PrepareForCastAsync(resolved.Playable, connection);
                             await System.Threading.Tasks.Task.Delay(600);
                             connected = connection.State == Windows.Media.Casting.CastingConnectionState.Connected || error == 0;
