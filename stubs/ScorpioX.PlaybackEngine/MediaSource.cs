@@ -1,6 +1,10 @@
 // Stand-in for the maker's FFmpeg-based playback engine (ScorpioX.ScorpioPlayer.PlaybackEngine): Windows' own
 // MediaSource opens and renders the file or stream; it reports what Windows reports and no decoder-only extras.
+// A frame of a source opened from a file is grabbed through Windows' media editing API.
+using System.Runtime.InteropServices.WindowsRuntime;
+using Windows.Graphics.Imaging;
 using Windows.Media.Core;
+using Windows.Media.Editing;
 using Windows.Media.Playback;
 using Windows.Storage;
 using Windows.Storage.Streams;
@@ -72,6 +76,8 @@ public sealed class MediaSource
     // tracks, then the timed metadata tracks (subtitles and chapters).
     private readonly int _firstAudio, _firstTimed;
     private MediaPlaybackItem? _item;
+    // The file a source was opened from (null for a URL or a stream), for frame grabs.
+    private StorageFile? _file;
     private TimeSpan _subtitleDelay;
     private int _primarySubtitle = -1;
     private string _videoFilters = "", _audioFilters = "";
@@ -120,7 +126,9 @@ public sealed class MediaSource
         if (Uri.TryCreate(path, UriKind.Absolute, out var uri) && !uri.IsFile)
             return await OpenAsync(() => WinMediaSource.CreateFromUri(uri), config);
         var file = await StorageFile.GetFileFromPathAsync(path);
-        return await OpenAsync(() => WinMediaSource.CreateFromStorageFile(file), config);
+        var source = await OpenAsync(() => WinMediaSource.CreateFromStorageFile(file), config);
+        if (source is not null) source._file = file;
+        return source;
     }
 
     public static Task<MediaSource?> CreateFromStreamAsync(IRandomAccessStream stream, string nameHint, MediaSourceConfig config)
@@ -191,8 +199,19 @@ public sealed class MediaSource
     public Task<IReadOnlyList<SubtitleStreamInfo>?> AddExternalSubtitleAsync(IRandomAccessStream stream, string name, string charset)
         => Task.FromResult<IReadOnlyList<SubtitleStreamInfo>?>(null);
 
-    /// <summary>Grabbing a frame is the decoder's work: no frame comes back.</summary>
-    public Task<FrameGrab?> GrabFrameAsync(TimeSpan position, bool exactSeek) => Task.FromResult<FrameGrab?>(null);
+    /// <summary>The frame at the position as BGRA8 pixels, for a source opened from a file; a stream gives none.</summary>
+    public async Task<FrameGrab?> GrabFrameAsync(TimeSpan position, bool exactSeek)
+    {
+        if (_file is null) return null;
+        var composition = new MediaComposition();
+        composition.Clips.Add(await MediaClip.CreateFromFileAsync(_file));
+        using var image = await composition.GetThumbnailAsync(position, 0, 0, exactSeek ? VideoFramePrecision.NearestFrame : VideoFramePrecision.NearestKeyFrame);
+        var decoder = await BitmapDecoder.CreateAsync(image);
+        var pixels = await decoder.GetPixelDataAsync(BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied, new BitmapTransform(),
+            ExifOrientationMode.IgnoreExifOrientation, ColorManagementMode.DoNotColorManage);
+        int width = (int)decoder.PixelWidth;
+        return new FrameGrab { Buffer = pixels.DetachPixelData().AsBuffer(), Width = width, Height = (int)decoder.PixelHeight, Stride = width * 4 };
+    }
 
     /// <summary>The filter chains are kept; with no decoder they apply to nothing.</summary>
     public void SetFFmpegVideoFilters(string filters) => _videoFilters = filters;
