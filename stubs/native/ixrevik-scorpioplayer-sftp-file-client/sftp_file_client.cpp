@@ -115,8 +115,7 @@ SP_EXPORT void* spsftpc_sprch_handler() { return &g_handler; }
 SP_EXPORT const char* spsftpc_last_error() { return sp::ret(sp::last_error()); }
 SP_EXPORT int spsftpc_connect_json(const char* settings_json) { return sp::connect_json<Sftp>(settings_json); }
 SP_EXPORT void spsftpc_disconnect() { sp::disconnect<Sftp>(); }
-// The path is the settings' (escaped) Path joined with the item's: decoded as the settings' Path is.
-SP_EXPORT int spsftpc_open(const char* path) { return sp::open_file<Sftp>(sp::percent_decode(path ? path : "")); }
+SP_EXPORT int spsftpc_open(const char* path) { return sp::open_file<Sftp>(path ? path : ""); }
 SP_EXPORT int64_t spsftpc_size(int h) { return sp::file_size<Sftp>(h); }
 SP_EXPORT int spsftpc_read_at(int h, int64_t off, void* buf, int len) { return sp::read_at<Sftp>(h, off, buf, len); }
 SP_EXPORT void spsftpc_close(int h) { sp::close_file<Sftp>(h); }
