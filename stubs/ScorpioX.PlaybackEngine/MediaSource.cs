@@ -218,11 +218,12 @@ public sealed class MediaSource
 
     public void SetFFmpegAudioFilters(string filters) => _audioFilters = filters;
 
-    /// <summary>Releases the source read for the streams; the playing one goes with the player's item.</summary>
+    /// <summary>Releases both sources; closing the playing one ends the player's item, so playback stops.</summary>
     public void Shutdown()
     {
         SubtitleCueEntered = null;
         _item = null;
         _info.Dispose();
+        _play.Dispose();
     }
 }
