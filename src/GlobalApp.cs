@@ -22,19 +22,22 @@ namespace WelnoVik
 
         /// <summary>
         /// Missing, unreadable or malformed cache files all yield an empty map, so callers never
-        /// see an exception.
+        /// see an exception; with <paramref name="forWrite"/> a file that cannot be read now
+        /// (locked, no access) throws instead, so it is not overwritten with that empty map.
         /// </summary>
-        private static Dictionary<string, string> ReadFalCache()
+        private static Dictionary<string, string> ReadFalCache(bool forWrite = false)
         {
             try
             {
                 if (!File.Exists(FalCachePath)) return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                // The deserialized map uses default ordinal comparison, so after a reload keys
-                // become case-sensitive even though fresh maps ignore case.
-                return Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, string>>(File.ReadAllText(FalCachePath))
-                    ?? new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                // Populated into a case-insensitive map, so a reloaded key ignores case as a fresh
+                // map does.
+                var o = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                Newtonsoft.Json.JsonConvert.PopulateObject(File.ReadAllText(FalCachePath), o);
+                return o;
             }
-            catch { return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase); }
+            catch (Exception e) when (!forWrite || !(e is IOException || e is UnauthorizedAccessException))
+            { return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase); }
         }
 
         /// <summary>
@@ -56,10 +59,12 @@ namespace WelnoVik
             if (!string.IsNullOrEmpty(value.Path))
             {
                 // Read-modify-write under one lock so concurrent adds do not overwrite each
-                // other's entries.
+                // other's entries. A file that cannot be read now is left as it is, so its entries
+                // are not erased.
                 lock (_falLock)
                 {
-                    var o = ReadFalCache();
+                    Dictionary<string, string> o;
+                    try { o = ReadFalCache(forWrite: true); } catch { return; }
                     o[key] = value.Path;
                     WriteFalCache(o);
                 }
@@ -76,10 +81,10 @@ namespace WelnoVik
                 try
                 {
                     var fal = StorageApplicationPermissions.FutureAccessList;
-                    // Checks the token first so an unknown key returns null rather than relying on
-                    // GetFolderAsync throwing.
-                    if (!fal.Entries.Any(e => e.Token == key)) return null;
-                    return (await fal.GetFolderAsync(key))?.Path;
+                    // Checks the token first so an unknown key falls through to the portable file,
+                    // where a failed add stored its path, rather than relying on GetFolderAsync
+                    // throwing.
+                    if (fal.Entries.Any(e => e.Token == key)) return (await fal.GetFolderAsync(key))?.Path;
                 }
                 catch { return null; }
             }
