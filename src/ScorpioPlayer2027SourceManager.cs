@@ -450,15 +450,15 @@ namespace WelnoVik
         }
 
         /// <summary>组装直链。
-        /// 仅 SPFS 按 ServerUrl + Folder + path + name 拼装；其余类型返回空串。</summary>
+        /// 仅 SPFS 按 ServerUrl + path + name 拼装（浏览路径的首段即 SPFS 文件夹，路径为空时才补 Folder）；其余类型返回空串。</summary>
         public string UrlFor(ScorpioPlayer2027Source src, string path, string name)
         {
             if (src.RuntimeType == "SPFS")
             {
                 var sb = new StringBuilder(src.ServerUrl.TrimEnd('/'));
                 sb.Append('/');
-                if (!string.IsNullOrEmpty(src.Folder)) { sb.Append(Uri.EscapeDataString(src.Folder)); sb.Append('/'); }
                 string p = (path ?? "").Trim('/');
+                if (p.Length == 0 && !string.IsNullOrEmpty(src.Folder)) { sb.Append(Uri.EscapeDataString(src.Folder)); sb.Append('/'); }
                 if (p.Length > 0)
                     foreach (string seg in p.Split('/'))
                         if (seg.Length > 0) { sb.Append(Uri.EscapeDataString(seg)); sb.Append('/'); }

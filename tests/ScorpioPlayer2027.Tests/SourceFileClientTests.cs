@@ -113,4 +113,15 @@ public class SourceFileClientTests
         Assert.Empty(sm.Browse(Source("NFS", "nfs://127.0.0.1/export"), ""));
         Assert.Contains("NFS: cannot mount 127.0.0.1:/export", sm.LastError);
     }
+
+    [Fact]
+    public void AnSpfsLinkNamesTheBrowsedFolderOnce()
+    {
+        // An SPFS browse path starts with its folder (Browse splits it off for spfsc_list), so the
+        // direct link of an item without a server url is built from that path, not Folder + path.
+        var sm = new ScorpioPlayer2027SourceManager();
+        var src = new ScorpioPlayer2027Source { RuntimeType = "SPFS", ServerUrl = "http://nas.local:8080/", Folder = "Movies" };
+        Assert.Equal("http://nas.local:8080/Movies/Sci%20Fi/a.mkv", sm.UrlFor(src, "Movies/Sci Fi", "a.mkv"));
+        Assert.Equal("http://nas.local:8080/TV/s1/e1.mkv", sm.UrlFor(src, "TV/s1", "e1.mkv"));
+    }
 }
