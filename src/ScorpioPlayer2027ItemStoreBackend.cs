@@ -17,7 +17,7 @@ public static class ScorpioPlayer2027ItemStoreBackend
     public static int Install()
     {
         // A second call leaves the installed backend as is and returns 0 without asking the engine
-        // again.
+        // again; a backend the engine refused is freed, so the next call asks again.
         if (_struct != nint.Zero) return 0;
         Directory = Path.Combine(
             System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
@@ -38,7 +38,9 @@ public static class ScorpioPlayer2027ItemStoreBackend
         };
         _struct = Marshal.AllocHGlobal(Marshal.SizeOf<SpisBackend>());
         Marshal.StructureToPtr(backend, _struct, false);
-        return ScorpioPlayer2027Interop.spis_set_backend(_struct);
+        int rc = ScorpioPlayer2027Interop.spis_set_backend(_struct);
+        if (rc != 0) { Marshal.FreeHGlobal(_struct); _struct = nint.Zero; }
+        return rc;
     }
 
     public static void Uninstall()
@@ -130,10 +132,9 @@ public static class ScorpioPlayer2027ItemStoreBackend
             string path = ScopePath(scope);
             string tmp = path + ".tmp";
             File.WriteAllBytes(tmp, b);
-            // The old file is deleted before the move, so for a moment neither the store file nor
-            // its old contents exist under the final name.
-            if (File.Exists(path)) File.Delete(path);
-            File.Move(tmp, path);
+            // The move replaces the old file in one step, so the store file always exists under
+            // the final name, with its old or its new contents.
+            File.Move(tmp, path, true);
             return 0;
         }
         catch { return -1; }
