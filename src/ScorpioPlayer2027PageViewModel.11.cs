@@ -21,7 +21,7 @@ namespace WelnoVik
 {
     public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
     {
-        private void ShowAgent() { AgentVisible = false; TemplateVisible = false; HomeVisible = true; }
+        private void ShowAgent() { AgentVisible = true; TemplateVisible = false; HomeVisible = true; }
         private void HideAgent() { AgentVisible = false; HomeVisible = false; }
         private void ForceHideAgent() { AgentVisible = false; HomeVisible = false; TemplateVisible = false; }
         public async Task<bool> PlaySourceItemAsync(ScorpioPlayer2027Source src, ScorpioPlayer2027SourceItem item, bool viaStream = false, double? startAtOverride = null)

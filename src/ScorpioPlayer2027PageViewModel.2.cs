@@ -453,11 +453,11 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
         // still be able to give the call back.
         await Task.WhenAny(reached.Task, Task.Delay(2500));
         // When the 2.5 s wait expires, the result comes from a read queued on the UI thread
-        // instead of from the toggle.
+        // instead of from the toggle; that read is awaited as boundedly as the toggle.
         if (!reached.Task.IsCompleted)
         {
             bool now = false;
-            UiDispatch.RunAtUI(() => { try { now = _mediaPlayer?.PlaybackSession?.PlaybackState == MediaPlaybackState.Playing; } catch { } });
+            await Task.WhenAny(RunAtUIAsync(() => { try { now = _mediaPlayer?.PlaybackSession?.PlaybackState == MediaPlaybackState.Playing; } catch { } }), Task.Delay(2500));
             Log("playpause: no state change within 2.5 s, reporting " + now);
             return now;
         }
@@ -470,7 +470,8 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
     /// </summary>
     public void PlayPause() => PlayPauseAsync();
 
-    public Task<bool> PauseAsync() => PlayPauseAsync();
+    /// <summary>Pauses a playing player; one already paused is left as it is.</summary>
+    public Task<bool> PauseAsync() => IsPlaying ? PlayPauseAsync() : Task.FromResult(false);
 
     /// <summary>Transport seek from the header slider (via the grid).</summary>
     public void Seek(double seconds)

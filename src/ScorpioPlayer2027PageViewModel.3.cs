@@ -716,7 +716,7 @@ namespace WelnoVik
                             connection.ErrorOccurred += (_, e) => error = e.ErrorStatus;
                             var res = await ScorpioPlayer2027Playback.PrepareForCastAsync(resolved.Playable, connection);
                             await System.Threading.Tasks.Task.Delay(600);
-                            connected = connection.State == Windows.Media.Casting.CastingConnectionState.Connected || error == 0;
+                            connected = connection.State == Windows.Media.Casting.CastingConnectionState.Connected && error == 0;
                             _debugTcpServer?.BroadcastEvent(JsonExtensions.ToJSONString(new Dictionary<string, object?>
                             {
                                 ["event"] = "netplay",

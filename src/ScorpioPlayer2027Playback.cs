@@ -369,12 +369,15 @@ public sealed class ScorpioPlayer2027Playback
             }
             else if (bitmap != null && e.Width > 0 && e.Height > 0)
             {
-                // Image subtitle: per-pixel palette indices + optional palette.
-                cue.Image = BuildImage(bitmap, palette, e.Width, e.Height);
+                // Image subtitle: per-pixel palette indices + optional palette. A XAML image source
+                // is created on the UI thread only, so the image cue is built and handed on there.
+                int width = e.Width, height = e.Height;
+                UiDispatch.RunAtUI(() => { cue.Image = BuildImage(bitmap, palette, width, height); CueEntered?.Invoke(cue); });
+                return;
             }
 
-            // Subscribers run on the engine's event thread; any exception from them or from
-            // parsing is swallowed below.
+            // Text cues reach subscribers on the engine's event thread; any exception from them or
+            // from parsing is swallowed below.
             CueEntered?.Invoke(cue);
         }
         catch { }

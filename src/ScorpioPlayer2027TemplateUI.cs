@@ -137,13 +137,13 @@ namespace WelnoVik
                 ComboBox combo = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch, FontSize = 12 };
                 int selectedIndex = -1;
                 // The loop does not stop at the first match, so the last entry that matches the
-                // default or the stored value is selected. If the stored value comes before the
-                // default in the list, the default still wins.
+                // stored value is selected. The default entry is taken only while nothing is
+                // selected yet, so a stored value before the default in the list still wins.
                 for (int i = 0; i < node.Values.Count; i++)
                 {
                     ScorpioPlayer2027NodeValue value = node.Values[i];
                     combo.Items.Add(new ComboBoxItem { Content = value.Text, Tag = value.Key, IsEnabled = value.Enabled });
-                    if (string.Equals(value.Key, node.DefaultValue, StringComparison.OrdinalIgnoreCase)
+                    if ((selectedIndex < 0 && string.Equals(value.Key, node.DefaultValue, StringComparison.OrdinalIgnoreCase))
                         || string.Equals(ScorpioPlayer2027TemplateSession.GetValue(node.Key, node.DefaultValue, ItemStoreScope.Local), value.Key, StringComparison.OrdinalIgnoreCase))
                     {
                         selectedIndex = i;
