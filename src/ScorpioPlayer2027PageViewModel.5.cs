@@ -386,7 +386,9 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
         try
         {
             if (what.Equals("all", StringComparison.OrdinalIgnoreCase))
-            { InvokeAllMenuRowsAsync(); return; }
+            { InvokeAllMenuRowsAsync().ContinueWith(t => { Log("menuinvoke error: " + t.Exception!.GetBaseException().Message);
+                _debugTcpServer?.BroadcastEvent(LetJson(new { @event = "menuinvoke", what, ok = false, message = t.Exception.GetBaseException().Message })); },
+                System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted); return; }
             if (what.Length == 0)
             { _debugTcpServer?.BroadcastEvent(LetJson(new { @event = "menuinvoke", ok = false,
                 message = "usage: menuinvoke <path|key> | menuinvoke all",

@@ -43,7 +43,7 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
         ?? _session.Nodes.FirstOrDefault(n => !string.IsNullOrEmpty(_session.PageKey) && n.Path == _session.PageKey.TrimEnd('/') + "/" + arg)
         ?? _session.Nodes.FirstOrDefault(n => n.Path.EndsWith("/" + arg, StringComparison.Ordinal))
         ?? _session.Nodes.FirstOrDefault(n => n.Key == arg)
-        ?? _session.Nodes.FirstOrDefault(n => n.Path == arg.Substring(arg.LastIndexOf('/') + 1));
+        ?? _session.Nodes.FirstOrDefault(n => n.Key == arg.Substring(arg.LastIndexOf('/') + 1));
 
     internal async Task TemplateClickAsync(string arg, ScorpioPlayer2027Node node)
     {

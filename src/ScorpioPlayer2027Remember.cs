@@ -19,9 +19,12 @@ public static class ScorpioPlayer2027Remember
     public static string KeyFor(string backendId, string folderPath, string name)
     {
         // Setting backend and folder changes native state, so an empty backend or folder maps to
-        // "local" or "/" before the single-entry listing is loaded.
-        ScorpioPlayer2027Interop.spplfm_set_backend_id(string.IsNullOrEmpty(backendId) ? "local" : backendId);
-        ScorpioPlayer2027Interop.spplfm_set_folder_path(string.IsNullOrEmpty(folderPath) ? "/" : folderPath);
+        // "local" or "/" before the single-entry listing is loaded; the fallback key uses the same
+        // forms.
+        if (string.IsNullOrEmpty(backendId)) backendId = "local";
+        if (string.IsNullOrEmpty(folderPath)) folderPath = "/";
+        ScorpioPlayer2027Interop.spplfm_set_backend_id(backendId);
+        ScorpioPlayer2027Interop.spplfm_set_folder_path(folderPath);
         var one = new JArray(new JObject
         {
             ["name"] = name,

@@ -129,10 +129,10 @@ public static class ScorpioPlayer2027ShellHandlers
         void Try(string name)
         {
             int rc = ScorpioPlayer2027Interop.spnh_register(name, fnPtr, ctx);
-            // Only the first failure code is kept, and only while _rcInit is still 0; from the
-            // initial -99 no failure overwrites it.
+            // Only the first failure code is kept: it replaces 0 or the initial -99, and no later
+            // failure overwrites it.
             if (rc == 0) _registered.Add(name);
-            else if (_rcInit == 0) _rcInit = rc;
+            else if (_rcInit == 0 || _rcInit == -99) _rcInit = rc;
         }
     }
 

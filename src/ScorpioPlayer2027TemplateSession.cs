@@ -169,7 +169,7 @@ public sealed class ScorpioPlayer2027TemplateSession
         var item = new JObject
         {
             ["Key"] = node.Key,
-            ["DisplayName"] = node.Key,
+            ["DisplayName"] = node.Text,
             ["Type"] = node.Type,
             ["DefaultValue"] = node.DefaultValue,
             ["Path"] = node.Path,

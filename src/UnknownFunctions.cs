@@ -9,8 +9,9 @@ namespace WelnoVik
     {
         public void AppInstanceRestart()
         {
-            // Store/MSIX 打包版可正常使用。
-            try { global::Microsoft.Windows.AppLifecycle.AppInstance.Restart(string.Empty); return; }
+            // Store/MSIX 打包版可正常使用。成功时不返回；返回的失败原因（如不在前台）走下面的回退，
+            // 只有重启已在进行中（RestartPending）才直接返回。
+            try { if (global::Microsoft.Windows.AppLifecycle.AppInstance.Restart(string.Empty) == global::Windows.ApplicationModel.Core.AppRestartFailureReason.RestartPending) return; }
             catch { }
 
             // 便携版没有包身份，应用模型的重启 API 会直接异常。
