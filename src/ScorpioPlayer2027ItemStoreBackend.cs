@@ -9,10 +9,11 @@ public static class ScorpioPlayer2027ItemStoreBackend
     public static string Directory { get; private set; } = "";
 
     /// <summary>
-    /// Any scope other than 1 maps to the local store.
+    /// Any scope other than Roaming maps to the local store.
     /// </summary>
     private static string ScopePath(int scope) =>
-        Path.Combine(Directory, scope == 1 ? "roaming.json" : "local.json");
+        Path.Combine(Directory, scope == (int)ItemStoreScope.Roaming ? "roaming.json" : "local.json");
+
 
     public static int Install()
     {

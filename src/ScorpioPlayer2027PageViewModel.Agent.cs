@@ -99,7 +99,7 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
             IntPtr p = IntPtr.Zero;
             // A nonzero return from the prefs store means read failure and gives the fallback. An
             // empty stored string also gives the fallback, so a key can't be stored as empty.
-            if (ScorpioPlayer2027Interop.spis_get_str(0, AgentContainer, key, out p) != 0) return fallback;
+            if (ScorpioPlayer2027Interop.spis_get_str((int)ItemStoreScope.Local, AgentContainer, key, out p) != 0) return fallback;
             string s = p != IntPtr.Zero ? Marshal.PtrToStringUTF8(p) ?? "" : "";
             return s.Length == 0 ? fallback : s;
         }
@@ -108,7 +108,7 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
 
     private static void AgentPut(string key, string value)
     {
-        try { ScorpioPlayer2027Interop.spis_set_str(0, AgentContainer, key, value ?? ""); }
+        try { ScorpioPlayer2027Interop.spis_set_str((int)ItemStoreScope.Local, AgentContainer, key, value ?? ""); }
         catch { /* prefs store not bound */ }
     }
 

@@ -55,10 +55,10 @@ namespace WelnoVik
                 var vNh = await System.Threading.Tasks.Task.Run(() => ScorpioPlayer2027Interop.SpnhVersion());
                 Log($"sptpl_init rc={rcTpl} version={vTpl}; spnh_init rc={rcNh} version={vNh}");
 
-                var handlersReady = await System.Threading.Tasks.Task.Run(()
+                var handlersRegistered = await System.Threading.Tasks.Task.Run(()
                     => ScorpioPlayer2027ShellHandlers.Register(this));
-                Log($"shell handlers registered: {handlersReady}/{ScorpioPlayer2027ShellHandlers.Catalogue.Length}" +
-                    (handlersReady == 0 ? " — " + ScorpioPlayer2027ShellHandlers.InitError : ""));
+                Log($"shell handlers registered: {handlersRegistered}/{ScorpioPlayer2027ShellHandlers.Catalogue.Length}" +
+                    (handlersRegistered == 0 ? " — " + ScorpioPlayer2027ShellHandlers.InitError : ""));
 
                 // A version only counts when init returned 0 and the version string is non-empty.
                 // Otherwise the UI shows "unavailable".
@@ -242,14 +242,14 @@ namespace WelnoVik
                 }
 
                 // ---------- Watch-deck rows (resume) from the local store ----------
-                var nResume = ScorpioPlayer2027Interop.spis_key_count(1, "resume");
+                var nResume = ScorpioPlayer2027Interop.spis_key_count((int)ItemStoreScope.Roaming, "resume");
                 for (int i = 0; i < nResume; i++)
                 {
-                    var kRes = ScorpioPlayer2027Interop.SpisKeyAt(1, "resume", i);
+                    var kRes = ScorpioPlayer2027Interop.SpisKeyAt((int)ItemStoreScope.Roaming, "resume", i);
                     if (string.IsNullOrEmpty(kRes)) continue;
                     // Only positive stored positions become watch rows. Positions are kept in
                     // milliseconds and sent in seconds, so 90500 ms becomes 90.5 s.
-                    if (ScorpioPlayer2027Interop.spis_get_i64(1, "resume", kRes, out var posMs) == 0 && posMs > 0)
+                    if (ScorpioPlayer2027Interop.spis_get_i64((int)ItemStoreScope.Roaming, "resume", kRes, out var posMs) == 0 && posMs > 0)
                     {
                         watchDeckArray.Add(new JObject { ["item_id"] = kRes, ["position_s"] = posMs / 1000.0, ["source"] = "local_store" });
                     }
@@ -299,9 +299,9 @@ namespace WelnoVik
                 {
                     var rowKey = ScorpioPlayer2027Interop.SphrmRowKey(r);
                     var rowTitle = ScorpioPlayer2027Interop.SphrmRowTitle(r);
-                    var cCtRow = ScorpioPlayer2027Interop.sphrm_row_cell_count(r);
-                    rowSummaries.Add($"{rowKey}({cCtRow})");
-                    for (int c = 0; c < cCtRow; c++)
+                    var cellCount = ScorpioPlayer2027Interop.sphrm_row_cell_count(r);
+                    rowSummaries.Add($"{rowKey}({cellCount})");
+                    for (int c = 0; c < cellCount; c++)
                     {
                         var cellJson = ScorpioPlayer2027Interop.SphrmRowCellJson(r, c);
                         if (string.IsNullOrEmpty(cellJson)) continue;
@@ -339,7 +339,7 @@ namespace WelnoVik
                     // Lookup and items are swapped together on the UI thread, so playback never
                     // sees items from one refresh with a lookup from another.
                     _homeLookup.Clear();
-                    foreach (var kstash in localLookup) _homeLookup[kstash.Key] = kstash.Value;
+                    foreach (var entry in localLookup) _homeLookup[entry.Key] = entry.Value;
                     HomeItems.Clear();
                     foreach (var cell in built) HomeItems.Add(cell);
 
@@ -435,26 +435,27 @@ namespace WelnoVik
             if (!string.IsNullOrEmpty(item.ItemId)
                 && ScorpioPlayer2027Interop.sphrm_select_item(item.ItemId) == 0)
             {
-                var authored = ScorpioPlayer2027Interop.sphrm_detail_resume_action();
-                var durS = ScorpioPlayer2027Interop.sphrm_detail_resume_position_s();
+                var resumeAction = ScorpioPlayer2027Interop.sphrm_detail_resume_action();
+                var resumeS = ScorpioPlayer2027Interop.sphrm_detail_resume_position_s();
                 // An authored resume action of 1 with a positive position overrides the cell's
                 // stored ResumeSeconds, and 0 forces a start from the beginning. Any other value,
                 // or a failed select, keeps the position captured at refresh time.
-                if (authored == 1 && durS > 0) pos = durS;
-                else if (authored == 0) pos = 0;
+                if (resumeAction == 1 && resumeS > 0) pos = resumeS;
+                else if (resumeAction == 0) pos = 0;
             }
 
             // Play local or source items through _homeLookup, which is filled on the UI thread
             // after each successful refresh. Items missing from it fall through to URL playback.
             if (_homeLookup.TryGetValue(item.ItemId, out var info))
             {
-                if (info.Item1 != null && info.Item2 != null)
+                if (info.Source != null && info.Item != null)
                 {
-                    return await PlaySourceItemAsync(info.Item1, info.Item2, false, pos);
+                    return await PlaySourceItemAsync(info.Source, info.Item, false, pos);
                 }
-                if (!string.IsNullOrEmpty(info.Item3))
+                if (!string.IsNullOrEmpty(info.Path))
                 {
-                    await PlayPathAsync(info.Item3, info.Item4, -1, pos);
+                    await PlayPathAsync(info.Path, info.Name, -1, pos);
+
                     // PlayPathAsync gives no result, so success is read from engine state
                     // afterwards: either the own engine is active or a file is now playing.
                     return _usingOwnEngine || !string.IsNullOrEmpty(PlayingFile);

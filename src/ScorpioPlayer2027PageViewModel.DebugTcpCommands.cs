@@ -175,9 +175,9 @@ namespace WelnoVik
                 {
                     Task.Run(async () =>
                     {
-                        var ok = await PlayPauseAsync();
+                        var playing = await PlayPauseAsync();
                         _debugTcpServer?.BroadcastEvent(JsonExtensions.ToJSONString(new Dictionary<string, object?>
-                            { ["event"] = "pause", ["isPlaying"] = ok }));
+                            { ["event"] = "pause", ["isPlaying"] = playing }));
                     });
                     return;
                 }
@@ -642,8 +642,8 @@ namespace WelnoVik
                     ScorpioPlayer2027SourceItem? srcItem = null;
                     if (int.TryParse(arg, out var idx))
                     {
-                        var ni = _sourceManager.LastItems;
-                        if (idx < 0 || idx >= ni.Count)
+                        var items = _sourceManager.LastItems;
+                        if (idx < 0 || idx >= items.Count)
                         {
                             _debugTcpServer?.BroadcastEvent(JsonExtensions.ToJSONString(new Dictionary<string, object?>
                             {
@@ -652,57 +652,53 @@ namespace WelnoVik
                                 ["url"] = "",
                                 ["source"] = "",
                                 ["label"] = "",
-                                ["error"] = $"no item {idx} (browse returned {ni.Count})"
+                                ["error"] = $"no item {idx} (browse returned {items.Count})"
                             }));
                             return;
                         }
-                        srcItem = ni[idx];
+                        srcItem = items[idx];
                         itemSrc = _sourceManager.Find(srcItem.SourceName);
                         url = srcItem.Url; label = srcItem.Name;
                     }
                     _ = Task.Run(async () =>
                     {
-                        var r = Environment.TickCount64;
+                        var startTick = Environment.TickCount64;
                         var itemDto = new ScorpioPlayer2027SourceItem { Url = url, Name = label };
                         var op = itemSrc != null ? "item" : null;
                         var srcDto = new ScorpioPlayer2027Source();
                         if (itemSrc != null)
                         {
-                            var s = itemSrc;
-                            if (s != null)
-                            {
-                                op = s.OperationName;
-                                // Carry the item's concrete type and the owning
-                                // source's settings and saved credentials.
-                                if (srcItem is not null) srcDto.RuntimeType = srcItem.RuntimeType;
-                                srcDto.SettingsJson = s.SettingsJson;
-                                srcDto.ServerUrl = s.ServerUrl;
-                                srcDto.OperationName = s.OperationName;
-                                srcDto.UserName = s.UserName;
-                                srcDto.Password = s.Password;
-                            }
+                            op = itemSrc.OperationName;
+                            // Carry the item's concrete type and the owning
+                            // source's settings and saved credentials.
+                            if (srcItem is not null) srcDto.RuntimeType = srcItem.RuntimeType;
+                            srcDto.SettingsJson = itemSrc.SettingsJson;
+                            srcDto.ServerUrl = itemSrc.ServerUrl;
+                            srcDto.OperationName = itemSrc.OperationName;
+                            srcDto.UserName = itemSrc.UserName;
+                            srcDto.Password = itemSrc.Password;
                         }
                         if (viaStream)
                         {
                             var sr = FilesBrowserNative.CreateStreamer(url);
                             Log($"stream '{url}' -> rc={sr.Rc}");
                             var lanUrl = FilesBrowserNative.PickLanUrl(sr.Url);
-                            var hashed = sr.Ok && !string.IsNullOrEmpty(lanUrl);
+                            var streamOk = sr.Ok && !string.IsNullOrEmpty(lanUrl);
                             Windows.Media.Casting.CastingConnectionErrorStatus err = 0;
-                            Log($"streamer hashed={lanUrl} ok={hashed} rc={sr.Rc}");
+                            Log($"streamer hashed={lanUrl} ok={streamOk} rc={sr.Rc}");
                             _debugTcpServer?.BroadcastEvent(JsonExtensions.ToJSONString(new Dictionary<string, object?>
                             {
                                 ["event"] = "netplay",
-                                ["ok"] = hashed,
+                                ["ok"] = streamOk,
                                 ["mode"] = "stream",
                                 ["url"] = url,
                                 ["source"] = itemSrc?.Name ?? "",
                                 ["label"] = label,
                                 ["hash"] = lanUrl ?? "",
-                                ["hashOk"] = hashed,
-                                ["connected"] = hashed,
+                                ["hashOk"] = streamOk,
+                                ["connected"] = streamOk,
                                 ["error"] = err.ToString(),
-                                ["hashUs"] = lanUrl is not null && Environment.TickCount64 - r > 0 ? Environment.TickCount64 - r : 0
+                                ["hashUs"] = lanUrl is not null && Environment.TickCount64 - startTick > 0 ? Environment.TickCount64 - startTick : 0
                             }));
                             return;
                         }
@@ -725,11 +721,11 @@ namespace WelnoVik
                                 ["url"] = url,
                                 ["source"] = itemSrc?.Name ?? "",
                                 ["label"] = label,
-                                ["hash"] = res.HashUri.ToString(),
+                                ["hash"] = res.CastUri.ToString(),
                                 ["hashOk"] = res.IsOk,
                                 ["connected"] = connected,
                                 ["error"] = error.ToString(),
-                                ["hashUs"] = Environment.TickCount64 - r
+                                ["hashUs"] = Environment.TickCount64 - startTick
                             }));
                         }
                         catch (Exception ex)
@@ -787,9 +783,9 @@ namespace WelnoVik
                 }
                 if (lower.StartsWith("home play "))
                 {
-                    var rc = msg.Substring(10).Trim().Split(' ');
-                    int.TryParse(rc.Length > 0 ? rc[0] : "0", out var hr);
-                    int.TryParse(rc.Length > 1 ? rc[1] : "0", out var hc);
+                    var parts = msg.Substring(10).Trim().Split(' ');
+                    int.TryParse(parts.Length > 0 ? parts[0] : "0", out var hr);
+                    int.TryParse(parts.Length > 1 ? parts[1] : "0", out var hc);
                     _ = Task.Run(async () =>
                     {
                         var started = await PlayHomeCellAsync(hr, hc);
@@ -808,14 +804,14 @@ namespace WelnoVik
                 }
                 if (lower == "remote" || lower.StartsWith("remote "))
                 {
-                    var arg2 = msg.Length > 6 ? msg.Substring(6).Trim() : "";
-                    if (arg2.Equals("pair", StringComparison.OrdinalIgnoreCase))
+                    var arg = msg.Length > 6 ? msg.Substring(6).Trim() : "";
+                    if (arg.Equals("pair", StringComparison.OrdinalIgnoreCase))
                         _remoteReceiver.BeginNewPairing();
-                    else if (arg2.StartsWith("sendtest ", StringComparison.OrdinalIgnoreCase))
+                    else if (arg.StartsWith("sendtest ", StringComparison.OrdinalIgnoreCase))
                     {
                         // "remote sendtest <cmd> [seq]" — loopback test of the
                         // remote protocol.
-                        var testArgs = arg2.Substring(9).Trim().Split(' ');
+                        var testArgs = arg.Substring(9).Trim().Split(' ');
                         var cmd = testArgs[0];
                         long seq = 0; long.TryParse(testArgs.Length > 1 ? testArgs[1] : "0", out seq);
                         var sent = _remoteReceiver.SendSelfTest(cmd, seq, out var why);
@@ -857,8 +853,8 @@ namespace WelnoVik
                     var q = msg.Length > 9 ? msg.Substring(9).Trim() : "";
                     _ = Task.Run(() =>
                     {
-                        var n = SearchSubtitles(string.IsNullOrEmpty(q) ? null : q, "en");
-                        _debugTcpServer?.BroadcastEvent(n);
+                        var json = SearchSubtitles(string.IsNullOrEmpty(q) ? null : q, "en");
+                        _debugTcpServer?.BroadcastEvent(json);
                     });
                     return;
                 }
@@ -868,8 +864,9 @@ namespace WelnoVik
                     var idx = int.TryParse(idxToken, out var k) ? k : 0;
                     _ = Task.Run(async () =>
                     {
-                        var n = await DownloadSubtitleAsync(idx);
-                        _debugTcpServer?.BroadcastEvent(n);
+                        var json = await DownloadSubtitleAsync(idx);
+                        _debugTcpServer?.BroadcastEvent(json);
+
                     });
                     return;
                 }

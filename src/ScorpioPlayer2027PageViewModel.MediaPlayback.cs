@@ -195,10 +195,9 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
 
         // If that cue is already current, show it at once rather than waiting for the
         // next position update to discover it.
-        var fresh = cue;
         // The handler passes its cue along, but ShowCueIfDue re-evaluates against PositionSeconds,
         // so it shows whichever cue is current, not necessarily this one.
-        UiDispatch.RunAtUI(() => ShowCueIfDue(fresh));
+        UiDispatch.RunAtUI(() => ShowCueIfDue(cue));
     }
 
     private void ShowCueIfDue(ScorpioPlayer2027Cue ignored)
@@ -216,12 +215,12 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
         lock (_cueLock)
         {
             // A user-added external file renders from its own track, not from the backend's cue queue.
-            if (_activeExternalSubStream < -1 && _externalSubTracks.TryGetValue(_activeExternalSubStream, out var mine))
+            if (_activeExternalSubStream < -1 && _externalSubTracks.TryGetValue(_activeExternalSubStream, out var externalCues))
             {
                 // The subtitle delay moves the lookup time, not the cues. At pos 10 s with a delay
                 // of 2 s, a cue starting at 8 s is the one that matches.
-                var episode = pos - SubtitleDelaySeconds; // shifted by the subtitle delay
-                foreach (var cue in mine)
+                var cueTime = pos - SubtitleDelaySeconds; // shifted by the subtitle delay
+                foreach (var cue in externalCues)
                 {
                     var a = cue.Start.TotalSeconds;
                     // A zero or negative duration makes the cue open-ended, so it stays valid
@@ -229,7 +228,7 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
                     var b = a + (cue.Duration > TimeSpan.Zero ? cue.Duration.TotalSeconds : double.MaxValue);
                     // A 1 ms tolerance on both edges keeps a cue from flickering off when the
                     // position lands exactly on a boundary.
-                    if (episode < a - 0.001 || episode > b + 0.001) continue;
+                    if (cueTime < a - 0.001 || cueTime > b + 0.001) continue;
                     // The >= means that among equal start times the last cue in the list wins, and
                     // overlapping cues resolve to the latest start.
                     if (match == null || cue.Start >= match.Start) match = cue;
@@ -418,8 +417,8 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
                     reached.TrySetResult(_usingOwnEngine ? IsPlaying : false);
                     return;
                 }
-                var p = _mediaPlayer.PlaybackSession;
-                var st = p.PlaybackState;
+                var st = _mediaPlayer.PlaybackSession.PlaybackState;
+
                 if (st == MediaPlaybackState.Playing)
                 {
                     // The target state is set before Pause runs, so a waiter on started learns the

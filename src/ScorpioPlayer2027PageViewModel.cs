@@ -221,7 +221,7 @@ namespace WelnoVik
             jres["ok"] = jres.Value<bool?>("ok") ?? false;
             // rc == -1 from the menu row is mapped to reply code -11. Every other rc is still an
             // Ok reply, and the JSON "ok" carries the outcome.
-            return rc == -1 ? new AgentReply(-11, jres) : AgentReply.Ok(jres);
+            return rc == -1 ? new AgentReply(SpctlNative.SPCTL_ERR_NOT_FOUND, jres) : AgentReply.Ok(jres);
         }
 
         #endregion
@@ -239,7 +239,7 @@ namespace WelnoVik
                 {
                     // The capture target is taken in order: whole content host, then render target
                     // element, then template host, using the first that is non-null.
-                    var target = App.MainWindow?.Content ?? PageRoot ?? (Microsoft.UI.Xaml.UIElement)_templateHost;
+                    var target = App.MainWindow?.Content ?? PageRoot ?? _templateHost;
                     if (target == null) { err = "no capture target"; tcs.TrySetResult(false); return; }
                     // Pixel size is the layout size times the display scale, as the page reports
                     // the video rectangle.
@@ -304,8 +304,8 @@ namespace WelnoVik
             // Position is read once, so the grabbed frame matches a single moment even while
             // playback keeps going.
             double pos = PositionSeconds;
-            var (vp, vw, vh, stride) = await _playback.GrabFrameBgraAsync(pos);
-            byte[] video = vp; int srcW = vw, srcH = vh, srcStride = stride;
+            var (video, srcW, srcH, srcStride) = await _playback.GrabFrameBgraAsync(pos);
+
             if (video == null || srcW <= 0 || srcH <= 0) return;
             // Uniform fit: one scale for both axes, so the frame keeps its aspect ratio. Example:
             // a 1920x1080 frame in an 800x600 rect gives s = min(0.4167, 0.5555) = 0.4167, which
@@ -430,7 +430,8 @@ namespace WelnoVik
         private readonly object _cueLock = new();
 
         public ObservableCollection<ScorpioPlayer2027HomeItem> HomeItems { get; } = new();
-        private readonly Dictionary<string, (ScorpioPlayer2027Source Source, ScorpioPlayer2027SourceItem Item, string Path, string Url)> _homeLookup
+        private readonly Dictionary<string, (ScorpioPlayer2027Source Source, ScorpioPlayer2027SourceItem Item, string Path, string Name)> _homeLookup
+
             = new(StringComparer.OrdinalIgnoreCase);
         private string _homeStatus = "";
         public string HomeEngineVersion { get; private set; } = "";

@@ -404,10 +404,11 @@ public sealed class ScorpioPlayer2027Playback
         // Pixel indices are one byte each, so a 4x2 bitmap needs at least 8 bytes. A shorter
         // buffer yields no image rather than reading past the end, and the long multiply keeps the
         // size check itself from overflowing.
-        if (bitmap.Length < (long)width * (long)height) return null;
+        if (bitmap.Length < (long)width * height) return null;
 
         // Four output bytes per pixel, so a 4x2 bitmap becomes 32 BGRA bytes.
-        var bgra = new byte[(long)width * (long)height * 4];
+        var bgra = new byte[(long)width * height * 4];
+
         var count = width * height;
         for (int i = 0; i < count; i++)
         {
@@ -446,7 +447,7 @@ public sealed class ScorpioPlayer2027Playback
     /// Starts casting <paramref name="playable"/> over an open casting connection: the device is
     /// handed the address itself to fetch. Returns that address and whether the device accepted.
     /// </summary>
-    public static async Task<(Uri HashUri, bool IsOk)> PrepareForCastAsync(Uri playable, Windows.Media.Casting.CastingConnection connection)
+    public static async Task<(Uri CastUri, bool IsOk)> PrepareForCastAsync(Uri playable, Windows.Media.Casting.CastingConnection connection)
     {
         var player = new MediaPlayer { Source = Windows.Media.Core.MediaSource.CreateFromUri(playable) };
         var source = player.GetAsCastingSource();

@@ -45,9 +45,10 @@ public static class ScorpioPlayer2027Remember
     public static bool SetResume(string key, double seconds)
     {
         if (string.IsNullOrEmpty(key)) return false;
-        // Seconds are stored as rounded milliseconds in scope 1, e.g. 12.3456 s becomes 12346. The
-        // store is saved only when the write succeeded.
-        int rc = ScorpioPlayer2027Interop.spis_set_i64(1, Container, key, (long)Math.Round(seconds * 1000.0));
+        // Seconds are stored as rounded milliseconds in the roaming scope, e.g. 12.3456 s becomes
+        // 12346. The store is saved only when the write succeeded.
+
+        int rc = ScorpioPlayer2027Interop.spis_set_i64((int)ItemStoreScope.Roaming, Container, key, (long)Math.Round(seconds * 1000.0));
         if (rc == 0) ScorpioPlayer2027Interop.spis_save();
         return rc == 0;
     }
@@ -56,7 +57,7 @@ public static class ScorpioPlayer2027Remember
     {
         if (string.IsNullOrEmpty(key)) return 0;
         long ms;
-        if (ScorpioPlayer2027Interop.spis_get_i64(1, Container, key, out ms) != 0) return 0;
+        if (ScorpioPlayer2027Interop.spis_get_i64((int)ItemStoreScope.Roaming, Container, key, out ms) != 0) return 0;
         // A missing entry, a failed read, or a zero or negative value all read as 0, meaning
         // "start from the beginning".
         return ms > 0 ? ms / 1000.0 : 0;

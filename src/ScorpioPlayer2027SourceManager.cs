@@ -46,14 +46,14 @@ namespace WelnoVik
         {
             // The list is always cleared, so a failed or empty store leaves no sources.
             _sources.Clear();
-            int n = ScorpioPlayer2027Interop.spis_key_count(0, Container);
+            int n = ScorpioPlayer2027Interop.spis_key_count((int)ItemStoreScope.Local, Container);
             if (n <= 0) return 0;
             for (int i = 0; i < n; i++)
             {
-                string key = ScorpioPlayer2027Interop.SpisKeyAt(0, Container, i);
+                string key = ScorpioPlayer2027Interop.SpisKeyAt((int)ItemStoreScope.Local, Container, i);
                 if (string.IsNullOrEmpty(key)) continue;
                 IntPtr p;
-                if (ScorpioPlayer2027Interop.spis_get_str(0, Container, key, out p) != 0) continue;
+                if (ScorpioPlayer2027Interop.spis_get_str((int)ItemStoreScope.Local, Container, key, out p) != 0) continue;
                 // A null pointer becomes "". That fails to parse in FromJson, so the entry is
                 // skipped instead of stopping the load.
                 string json = p != IntPtr.Zero ? Marshal.PtrToStringUTF8(p) ?? "" : "";
@@ -71,7 +71,7 @@ namespace WelnoVik
             if (string.IsNullOrEmpty(src.SettingsJson)) src.SettingsJson = BuildSettings(src);
             // The store is written first. The in-memory list only changes if the store accepts the
             // entry, so the two stay in step.
-            if (ScorpioPlayer2027Interop.spis_set_str(0, Container, src.Name, ToJson(src)) != 0)
+            if (ScorpioPlayer2027Interop.spis_set_str((int)ItemStoreScope.Local, Container, src.Name, ToJson(src)) != 0)
             {
                 LastError = ScorpioPlayer2027Interop.SpisLastError();
                 return false;
@@ -86,7 +86,7 @@ namespace WelnoVik
 
         public bool Remove(string name)
         {
-            if (ScorpioPlayer2027Interop.spis_remove(0, Container, name) != 0)
+            if (ScorpioPlayer2027Interop.spis_remove((int)ItemStoreScope.Local, Container, name) != 0)
             {
                 LastError = ScorpioPlayer2027Interop.SpisLastError();
                 return false;

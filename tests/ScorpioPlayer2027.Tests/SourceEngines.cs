@@ -5,7 +5,7 @@ namespace ScorpioPlayer2027.Tests;
 
 /// <summary>
 /// Wires the source engines once per run in the order the view model's boot does
-/// (ScorpioPlayer2027PageViewModel.6.cs, BootTemplatesAndSources): the http io, the registries,
+/// (ScorpioPlayer2027PageViewModel.TemplatesAndSources.cs, BootTemplatesAndSources): the http io, the registries,
 /// the file clients' spffa backends and every client's sprch handler, SMB3 as a byte copy under
 /// its own id and type.
 /// </summary>
