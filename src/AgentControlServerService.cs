@@ -347,7 +347,7 @@ namespace WelnoVik
             return new SpctlBackend
             {
                 StructSize = (uint)Marshal.SizeOf<SpctlBackend>(),
-                AbiVersion = 1u,
+                AbiVersion = SpctlNative.SPCTL_ABI_VERSION,
                 Ctx = IntPtr.Zero,
                 FreeBuf = F(_dFreeBuf),
                 GetStateJson = F(_dGetState),
@@ -482,22 +482,22 @@ namespace WelnoVik
                 if (!t.Wait(15000))
                 {
                     Log(name + " timed out");
-                    return -9;
+                    return SpctlNative.SPCTL_ERR_BACKEND;
                 }
                 var (png, err) = t.Result;
                 if (png == null || png.Length == 0)
                 {
                     Log(name + " failed: " + err);
-                    return -9;
+                    return SpctlNative.SPCTL_ERR_BACKEND;
                 }
                 outBuf = Alloc(png, false, out outLen);
                 ScorpioPlayer2027AgentLog.Add($"{name} ok {png.Length} bytes", "control");
-                return 0;
+                return SpctlNative.SPCTL_OK;
             }
             catch (Exception ex)
             {
                 Log(name + " threw: " + (ex.InnerException?.Message ?? ex.Message));
-                return -9;
+                return SpctlNative.SPCTL_ERR_BACKEND;
             }
         }
 

@@ -14,10 +14,10 @@ namespace WelnoVik
         private static readonly Dictionary<string, Func<object, string, object>> Converters =
             new(StringComparer.Ordinal)
             {
-            ["BoolVisibilityConverter"]         = (v, p) => { var b = ToBool(v); if (p == "r") b = !b; return b ? (object)Visibility.Visible : Visibility.Collapsed; },
-            ["InvertedBoolVisibilityConverter"] = (v, _) => ToBool(v) ? (object)Visibility.Collapsed : Visibility.Visible,
-            ["StringVisibilityConverter"]       = (v, _) => string.IsNullOrEmpty(v?.ToString()) ? (object)Visibility.Collapsed : Visibility.Visible,
-            ["CountVisibilityConverter"]        = (v, _) => { int n=0; try{n=System.Convert.ToInt32(v);}catch{} return n>0 ? (object)Visibility.Visible : Visibility.Collapsed; },
+            ["BoolVisibilityConverter"]         = (v, p) => { var b = ToBool(v); if (p == "r") b = !b; return b ? Visibility.Visible : Visibility.Collapsed; },
+            ["InvertedBoolVisibilityConverter"] = (v, _) => ToBool(v) ? Visibility.Collapsed : Visibility.Visible,
+            ["StringVisibilityConverter"]       = (v, _) => string.IsNullOrEmpty(v?.ToString()) ? Visibility.Collapsed : Visibility.Visible,
+            ["CountVisibilityConverter"]        = (v, _) => { int n=0; try{n=System.Convert.ToInt32(v);}catch{} return n>0 ? Visibility.Visible : Visibility.Collapsed; },
             };
         /// <summary>
         /// Null or any value Convert.ToBoolean rejects counts as false instead of throwing during

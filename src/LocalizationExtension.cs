@@ -11,8 +11,8 @@ namespace WelnoVik
             // Null or empty keys come back as given without touching the resources.
             if (string.IsNullOrEmpty(key)) return key;
             // 1) packaged Strings/<lang>/Resources.resw
-            if (ReswLocalizer.TryGet(key, out var _raw))
-                return _raw;
+            if (ReswLocalizer.TryGet(key, out var text))
+                return text;
             // 2) fallback: the hand-maintained provider.
             var p = LocalizationUI.GetAllTranslatables().FirstOrDefault(x => x.Key == key);
             // Unknown keys return the key itself, which the ITranslatable overload uses to detect

@@ -113,8 +113,9 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
                     TemplateVisible = false;
                     HomeVisible = true;
                 });
-                // Passing rerenderIfEmpty asks for the home rows to be rendered again when there
-                // are none, so the reported count reflects a populated panel.
+                // Passing showPane shows the home pane with the refreshed rows, so the reported
+                // count reflects a populated panel.
+
                 int rows = await RefreshHomeAsync(showPane: true);
                 return AgentReply.Ok(new JObject { ["ok"] = true, ["rows"] = rows });
 

@@ -157,7 +157,8 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
         bool opened = !string.IsNullOrEmpty(PlayingFile);
         state["opened"] = opened ? "media" : "failed";
         ScorpioPlayer2027AgentLog.Add("open " + target + " -> " + (opened ? (_usingOwnEngine ? "ffmpeg" : "wmf") : "failed"), "playback");
-        return opened ? AgentReply.Ok(state) : new AgentReply(-9, state);
+        return opened ? AgentReply.Ok(state) : new AgentReply(SpctlNative.SPCTL_ERR_BACKEND, state);
+
     }
 
     // ==================================================================== png encoding

@@ -348,8 +348,8 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
         try
         {
             Log("menu restart requested");
-            IUnkownFunctions fn = Container.GetInstance<IUnkownFunctions>();
-            fn.AppInstanceRestart();
+            Container.GetInstance<IUnkownFunctions>().AppInstanceRestart();
+
         }
         catch (Exception ex) { Log($"restart failed: {ex.Message}"); }
     }
@@ -387,23 +387,23 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
         {
             if (what.Equals("all", StringComparison.OrdinalIgnoreCase))
             { InvokeAllMenuRowsAsync().ContinueWith(t => { Log("menuinvoke error: " + t.Exception!.GetBaseException().Message);
-                _debugTcpServer?.BroadcastEvent(LetJson(new { @event = "menuinvoke", what, ok = false, message = t.Exception.GetBaseException().Message })); },
+                _debugTcpServer?.BroadcastEvent(ToJson(new { @event = "menuinvoke", what, ok = false, message = t.Exception.GetBaseException().Message })); },
                 System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted); return; }
             if (what.Length == 0)
-            { _debugTcpServer?.BroadcastEvent(LetJson(new { @event = "menuinvoke", ok = false,
+            { _debugTcpServer?.BroadcastEvent(ToJson(new { @event = "menuinvoke", ok = false,
                 message = "usage: menuinvoke <path|key> | menuinvoke all",
                 registered = ScorpioPlayer2027ShellHandlers.RegisteredCount,
                 total = ScorpioPlayer2027ShellHandlers.Catalogue.Length })); return; }
             var node = FindMenuRow(what);
             if (node == null)
-            { _debugTcpServer?.BroadcastEvent(LetJson(new { @event = "menuinvoke", what, ok = false,
+            { _debugTcpServer?.BroadcastEvent(ToJson(new { @event = "menuinvoke", what, ok = false,
                 rc = -5, message = "no menu row matches '" + what + "'" })); return; }
-            _debugTcpServer?.BroadcastEvent(LetJson(InvokeMenuRow(node)));
+            _debugTcpServer?.BroadcastEvent(ToJson(InvokeMenuRow(node)));
         }
         catch (Exception ex)
         {
             Log("menuinvoke error: " + ex.Message);
-            _debugTcpServer?.BroadcastEvent(LetJson(new { @event = "menuinvoke", what, ok = false, message = ex.Message }));
+            _debugTcpServer?.BroadcastEvent(ToJson(new { @event = "menuinvoke", what, ok = false, message = ex.Message }));
         }
     }
 
@@ -430,7 +430,7 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
             done++;
             await System.Threading.Tasks.Task.Delay(60); // let page navigation breathe
         }
-        _debugTcpServer?.BroadcastEvent(LetJson(new { @event = "menuinvokeall", done, ok, notImplemented = notImpl, unregistered = notReg,
+        _debugTcpServer?.BroadcastEvent(ToJson(new { @event = "menuinvokeall", done, ok, notImplemented = notImpl, unregistered = notReg,
             registered = ScorpioPlayer2027ShellHandlers.RegisteredCount, catalogue = ScorpioPlayer2027ShellHandlers.Catalogue.Length,
             skippedRows = SkippedMenuRows, results }));
     }
@@ -624,7 +624,7 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
         => $"{{\"Key\":\"{JsonEscape(key)}\",\"DisplayName\":\"{JsonEscape(display)}\",\"Settings\":[{{\"Key\":\"{JsonEscape(section)}\",\"DisplayName\":\"{JsonEscape(section)}\",\"Items\":[{string.Join(",", items)}]}}]}}";
 
     /// <summary>Serialise a DebugTcpServer broadcast payload.</summary>
-    internal static string LetJson(object o) => Newtonsoft.Json.JsonConvert.SerializeObject(o);
+    internal static string ToJson(object o) => Newtonsoft.Json.JsonConvert.SerializeObject(o);
 
     /// <summary>Search subtitles for the currently playing file using its shooter and
     /// OpenSubtitles hashes plus a text query, and return the result set as JSON.
@@ -670,7 +670,7 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
                 id = ScorpioPlayer2027Interop.SpsubfetchResultId(i)
             });
         }
-        return LetJson(new
+        return ToJson(new
         {
             @event = "subsearch",
             rc,

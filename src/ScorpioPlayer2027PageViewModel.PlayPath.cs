@@ -122,9 +122,9 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase {
             // Repacks the frame into tightly packed 4-byte BGRA rows, dropping stride padding. At
             // width 1920 and stride 7808, each row keeps 7680 bytes.
             int rowBytes = width * 4;
-            var raw = new byte[rowBytes * height];
+            var packed = new byte[rowBytes * height];
             for (int row = 0; row < height; row++)
-                Buffer.BlockCopy(pixels, row * stride, raw, row * rowBytes, rowBytes);
+                Buffer.BlockCopy(pixels, row * stride, packed, row * rowBytes, rowBytes);
 
             string folder = Path.Combine(System.Environment.GetFolderPath(
                 System.Environment.SpecialFolder.MyPictures), "ScorpioPlayer2027");
@@ -142,7 +142,8 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase {
                 // Alpha is ignored, so the frame's alpha bytes do not make pixels transparent.
                 encoder.SetPixelData(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
                     Windows.Graphics.Imaging.BitmapAlphaMode.Ignore,
-                    (uint)width, (uint)height, 96, 96, raw);
+                    (uint)width, (uint)height, 96, 96, packed);
+
                 await encoder.FlushAsync();
             }
             LastScreenshotPath = file;

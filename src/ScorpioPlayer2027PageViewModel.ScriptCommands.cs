@@ -141,10 +141,10 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
             case "choose":      await OpenFolderAsync(); return R("choose");
             case "scan":
             {
-                string primaryScan = req.GetStr("path",
+                string scanPath = req.GetStr("path",
                     Path.GetDirectoryName(App.LastOpenedFilePath ?? "") ??
                     Environment.GetEnvironmentVariable("USERPROFILE") ?? "");
-                await ReadFolderAsync(primaryScan);
+                await ReadFolderAsync(scanPath);
                 return R("scan");
             }
             // Directory scan requested by the script side; falls back to the
@@ -246,7 +246,7 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
                 string sub = av.Length > 0 ? av[0].ToLowerInvariant() : "status";
                 try
                 {
-                    JObject ast;
+                    JObject status;
                     if (sub == "start")
                     {
                         var s = _agentSettings.Clone();
@@ -268,31 +268,31 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
                                 case "persist": persist = B(v, false); break;
                             }
                         }
-                        ast = await ApplyAgentSettingsAsync(s, persist);
+                        status = await ApplyAgentSettingsAsync(s, persist);
                     }
                     else if (sub == "stop")
                     {
                         var s = _agentSettings.Clone(); s.Enabled = false;
-                        ast = await ApplyAgentSettingsAsync(s, false);
+                        status = await ApplyAgentSettingsAsync(s, false);
                     }
                     else if (sub == "pair")
                     {
                         string code = await GenerateAgentPairingCodeAsync();
-                        ast = Agent.StatusJson();
-                        ast["pair_code"] = code;
+                        status = Agent.StatusJson();
+                        status["pair_code"] = code;
                     }
                     else if (sub == "show")
                     {
                         ShowAgentPanel();
                         await Task.Delay(300);
-                        ast = Agent.StatusJson();
-                        ast["visible"] = true;
+                        status = Agent.StatusJson();
+                        status["visible"] = true;
                     }
                     else
-                        ast = Agent.StatusJson();
+                        status = Agent.StatusJson();
 
-                    ast["settings"] = _agentSettings.ToJson();
-                    _debugTcpServer?.BroadcastEvent(ast.ToString(Formatting.None));
+                    status["settings"] = _agentSettings.ToJson();
+                    _debugTcpServer?.BroadcastEvent(status.ToString(Formatting.None));
                 }
                 catch (Exception ex)
                 {

@@ -30,10 +30,10 @@ namespace WelnoVik
             string rt = (src.RuntimeType ?? "").ToUpperInvariant();
             // explicit start position wins; otherwise resume a remembered position past 5s
             string key = !string.IsNullOrEmpty(item.Id) ? item.Id : ScorpioPlayer2027Remember.KeyFor(rt.ToLowerInvariant(), src.Folder ?? "", item.Name);
-            double resumeExplicit = ScorpioPlayer2027Remember.GetResume(key);
+            double rememberedResume = ScorpioPlayer2027Remember.GetResume(key);
             // A remembered position of 5 seconds or less starts from 0; startAtOverride wins even
             // when it is 0.
-            double startAt = startAtOverride ?? (resumeExplicit > 5d ? resumeExplicit : 0d);
+            double startAt = startAtOverride ?? (rememberedResume > 5d ? rememberedResume : 0d);
             if (rt == "SMB2" || rt == "SMB3" || rt == "SFTP" || rt == "NFS" || rt == "SPMS")
             {
                 await EnsureMediaPlayerOnUI();
@@ -170,8 +170,8 @@ namespace WelnoVik
 
         private async Task PlayPauseFromDebugAsync()
         {
-            bool now = await PlayPauseAsync();
-            _debugTcpServer?.BroadcastEvent(JsonExtensions.ToJSONString(new { type = "pause", pause = now }));
+            bool playing = await PlayPauseAsync();
+            _debugTcpServer?.BroadcastEvent(JsonExtensions.ToJSONString(new { type = "pause", pause = playing }));
         }
 
         private async Task SeekDebugAsync()
@@ -179,8 +179,8 @@ namespace WelnoVik
             // Waits 700 ms so the reported position reflects the seek rather than the position
             // before it.
             await Task.Delay(700);
-            double p = PositionSeconds;
-            _debugTcpServer?.BroadcastEvent(JsonExtensions.ToJSONString(new { type = "seek", position = Math.Round(p, 3) }));
+            _debugTcpServer?.BroadcastEvent(JsonExtensions.ToJSONString(new { type = "seek", position = Math.Round(PositionSeconds, 3) }));
+
         }
 
         private async Task TemplateBackFromDebugAsync()

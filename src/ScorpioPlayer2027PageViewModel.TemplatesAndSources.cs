@@ -16,8 +16,6 @@ using Point = Windows.Foundation.Point;
 using Size = Windows.Foundation.Size;
 using Thickness = Microsoft.UI.Xaml.Thickness;
 using Colors = Microsoft.UI.Colors;
-using Brushes = Microsoft.UI.Xaml.Media.SolidColorBrush;
-using Colors2 = Microsoft.UI.Colors;
 
 namespace WelnoVik
 {
@@ -30,15 +28,15 @@ namespace WelnoVik
             // made.
             int n = ScorpioPlayer2027Interop.spsubfetch_result_count();
             if (index < 0 || index >= n)
-                return LetJson(new { op = "subdl", ok = false, index, count = n, error = "subtitle index out of range" });
+                return ToJson(new { op = "subdl", ok = false, index, count = n, error = "subtitle index out of range" });
             int rc = ScorpioPlayer2027Interop.spsubfetch_download(index);
             if (rc != 0)
-                return LetJson(new { op = "subdl", ok = false, index, rc, error = ScorpioPlayer2027Interop.SpsubfetchLastError() });
+                return ToJson(new { op = "subdl", ok = false, index, rc, error = ScorpioPlayer2027Interop.SpsubfetchLastError() });
             IntPtr p = ScorpioPlayer2027Interop.spsubfetch_data(index, out UIntPtr sz);
             // A zero pointer or a zero length is treated as a failure, so an empty subtitle file
             // is never written or attached.
             if (p == IntPtr.Zero || (long)sz == 0)
-                return LetJson(new { op = "subdl", ok = false, index, rc = -1, error = "empty subtitle payload" });
+                return ToJson(new { op = "subdl", ok = false, index, rc = -1, error = "empty subtitle payload" });
             byte[] data = new byte[(long)sz];
             System.Runtime.InteropServices.Marshal.Copy(p, data, 0, data.Length);
             string ext = ScorpioPlayer2027Interop.SpsubfetchResultExt(index);
@@ -50,8 +48,9 @@ namespace WelnoVik
             // overwrites the earlier temp file.
             string outPath = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "sp2027-sub-" + index + ext);
             System.IO.File.WriteAllBytes(outPath, data);
-            int subId = await _playback.AddExternalSubtitleAsync(outPath);
-            return LetJson(new { op = "subdl", ok = true, index, bytes = data.Length, path = outPath, subtitleId = subId });
+            int trackCount = await _playback.AddExternalSubtitleAsync(outPath);
+            return ToJson(new { op = "subdl", ok = true, index, bytes = data.Length, path = outPath, subtitleId = trackCount });
+
         }
 
         private static string JsonEscape(string s)

@@ -261,8 +261,8 @@ public static class ScorpioPlayer2027ShellHandlers
                 // The search is not awaited; the result count read next may be from this search or
                 // an earlier one, depending on whether it has finished.
                 vm.SearchSubtitles(null, "en");
-                int search = ScorpioPlayer2027Interop.spsubfetch_result_count();
-                if (search > 0) return Ok($"subtitle search found {search} result(s)");
+                int resultCount = ScorpioPlayer2027Interop.spsubfetch_result_count();
+                if (resultCount > 0) return Ok($"subtitle search found {resultCount} result(s)");
                 string why = ScorpioPlayer2027Interop.SpsubfetchLastError();
                 Fail("subtitle search returned 0 results" + (string.IsNullOrEmpty(why) ? "" : ": " + why));
                 // An empty search is a failure (-3) but reported through Fail, so the message

@@ -105,7 +105,7 @@ namespace WelnoVik
         }
 
         /// <summary>连接校验：0=ok，否则存储层取得的原因写入 LastError。</summary>
-        public int Validate(ScorpioPlayer2027Source src) { string why; return Validate(src, out why); }
+        public int Validate(ScorpioPlayer2027Source src) => Validate(src, out _);
         public int Validate(ScorpioPlayer2027Source src, out string why)
         {
             why = ""; LastError = "";
@@ -334,7 +334,7 @@ namespace WelnoVik
             var arrIn = JArray.Parse(resultJson);
             // 目录去重:仅取有名称的条目,按名称记录首个条目信息;带 folder 标记的名称收入目录集合。
             var dirNames = new HashSet<string>(StringComparer.Ordinal);
-            var dirInfo = new Dictionary<string, JObject>(StringComparer.Ordinal);
+            var entryByName = new Dictionary<string, JObject>(StringComparer.Ordinal);
             foreach (JToken t in arrIn)
             {
                 string nm = t.Value<string>("name") ?? "";
@@ -343,7 +343,7 @@ namespace WelnoVik
                 // name never changes the path, url, id or raw JSON. Files and folders share this
                 // one map by name, which means a file and a folder with the same name share one
                 // entry.
-                if (!dirInfo.ContainsKey(nm)) dirInfo[nm] = (JObject)t;
+                if (!entryByName.ContainsKey(nm)) entryByName[nm] = (JObject)t;
                 if (t.Value<bool?>("folder") ?? false) dirNames.Add(nm);
             }
             // The files added below come from the spplfm order after this sort. Folders do not:
@@ -359,7 +359,7 @@ namespace WelnoVik
             distinctDirs.Sort(StringComparer.OrdinalIgnoreCase);
             foreach (string name in distinctDirs)
             {
-                dirInfo.TryGetValue(name, out JObject info);
+                entryByName.TryGetValue(name, out JObject info);
                 long sz = info?.Value<long?>("size") ?? -1;
                 list.Add(new ScorpioPlayer2027SourceItem
                 {
@@ -377,7 +377,7 @@ namespace WelnoVik
                 if (string.IsNullOrEmpty(name)) continue;
                 // The name lookup restores the backend's path and url, because spplfm gives only
                 // the name, size, id and kind.
-                dirInfo.TryGetValue(name, out JObject info);
+                entryByName.TryGetValue(name, out JObject info);
                 long size = ScorpioPlayer2027Interop.spplfm_size(i);
                 list.Add(new ScorpioPlayer2027SourceItem
                 {

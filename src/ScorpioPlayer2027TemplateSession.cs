@@ -30,8 +30,7 @@ public sealed class ScorpioPlayer2027TemplateSession
         int rc = ScorpioPlayer2027Interop.sptpl_render(TemplateName, PageKey);
         if (rc != 0)
         {
-            string err = ScorpioPlayer2027Interop.SptplLastError();
-            Warnings.Add($"render rc={rc} {err}");
+            Warnings.Add($"render rc={rc} {ScorpioPlayer2027Interop.SptplLastError()}");
             return false;
         }
         int n = ScorpioPlayer2027Interop.sptpl_node_count();
@@ -69,8 +68,7 @@ public sealed class ScorpioPlayer2027TemplateSession
             node.Parameter = F(i, "ext.UWP.NativeHandlerParameter");
             if (node.Parameter.Length == 0) node.Parameter = F(i, "am.NativeHandlerParameter");
             // A null or unparsable depth becomes 0.
-            int depth = ScorpioPlayer2027Interop.sptpl_node_field_is_null(i, "depth") == 1 ? 0 : (int.TryParse(F(i, "depth"), out var d) ? d : 0);
-            node.Depth = depth;
+            node.Depth = ScorpioPlayer2027Interop.sptpl_node_field_is_null(i, "depth") == 1 ? 0 : (int.TryParse(F(i, "depth"), out var d) ? d : 0);
             // -1 marks a node without a parent, including one whose parent field cannot be parsed.
             if (int.TryParse(F(i, "parent"), out var p)) node.Parent = p; else node.Parent = -1;
             int vc = ScorpioPlayer2027Interop.sptpl_node_value_count(i);
