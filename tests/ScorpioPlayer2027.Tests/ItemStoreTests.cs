@@ -23,8 +23,8 @@ public class ItemStoreTests
     [Fact]
     public void ResumePositionIsSavedToTheFilesAndReadBackAfterAFreshLoad()
     {
-        string key = ScorpioPlayer2027Remember.KeyFor("local", "/films/hA", "Film 1.mkv");
-        Assert.Equal(0, ScorpioPlayer2027Remember.GetResume(ScorpioPlayer2027Remember.KeyFor("local", "/films/hA", "Never played.mkv")));
+        string key = ScorpioPlayer2027Remember.KeyFor("local", "/films", "Film 1.mkv");
+        Assert.Equal(0, ScorpioPlayer2027Remember.GetResume(ScorpioPlayer2027Remember.KeyFor("local", "/films", "Never played.mkv")));
         Assert.True(ScorpioPlayer2027Remember.SetResume(key, 12.3456));
 
         // The fresh load must take the file's value, not what the store still holds.
@@ -39,7 +39,7 @@ public class ItemStoreTests
     [Fact]
     public void BookmarksAreListedUnderTheirMediaKeyOnly()
     {
-        string key = ScorpioPlayer2027Remember.KeyFor("local", "/films/hA", "Film 2.mkv");
+        string key = ScorpioPlayer2027Remember.KeyFor("local", "/films", "Film 2.mkv");
         string first = ScorpioPlayer2027Remember.AddBookmark(key, 61.5, "chapter two");
         string second = ScorpioPlayer2027Remember.AddBookmark(key, 61.5, "same spot");
         Assert.NotEqual("", first);
@@ -49,34 +49,34 @@ public class ItemStoreTests
         Assert.Equal(new[] { first, second }, marks.Select(m => (string)m["key"]!));
         Assert.Equal("chapter two", (string)marks[0]["label"]!);
         Assert.Equal(61500, (long)marks[0]["start_ms"]!);
-        Assert.Empty(JArray.Parse(ScorpioPlayer2027Remember.BookmarksJson(ScorpioPlayer2027Remember.KeyFor("local", "/films/hA", "Film 3.mkv"))));
+        Assert.Empty(JArray.Parse(ScorpioPlayer2027Remember.BookmarksJson(ScorpioPlayer2027Remember.KeyFor("local", "/films", "Film 3.mkv"))));
     }
 
     [Fact]
     public void SourcesAreSavedFoundByAFreshLoadInOrderAndRemoved()
     {
         var manager = new ScorpioPlayer2027SourceManager();
-        foreach (string name in new[] { "hA NAS 3", "hA NAS 2", "hA NAS 1" })
+        foreach (string name in new[] { "Test NAS 3", "Test NAS 2", "Test NAS 1" })
             Assert.True(manager.Add(new ScorpioPlayer2027Source { Name = name, RuntimeType = "SMB2", ServerUrl = "smb://nas.invalid/media", UserName = "me", Password = "1234" }));
-        Assert.True(manager.Remove("hA NAS 2"));
+        Assert.True(manager.Remove("Test NAS 2"));
 
         Assert.Equal(0, ScorpioPlayer2027Interop.spis_load());
         var fresh = new ScorpioPlayer2027SourceManager();
         fresh.Load();
         // A fresh load lists them as they were added, as the adding manager does.
-        Assert.Equal(manager.Sources.Select(s => s.Name), fresh.Sources.Select(s => s.Name).Where(n => n.StartsWith("hA NAS")));
-        Assert.Equal(new[] { "hA NAS 3", "hA NAS 1" }, manager.Sources.Select(s => s.Name));
-        var nas = fresh.Find("hA NAS 3");
+        Assert.Equal(manager.Sources.Select(s => s.Name), fresh.Sources.Select(s => s.Name).Where(n => n.StartsWith("Test NAS")));
+        Assert.Equal(new[] { "Test NAS 3", "Test NAS 1" }, manager.Sources.Select(s => s.Name));
+        var nas = fresh.Find("Test NAS 3");
         Assert.Equal(("SMB2", "smb://nas.invalid/media", "me", "1234"), (nas.RuntimeType, nas.ServerUrl, nas.UserName, nas.Password));
         Assert.Contains("\"RuntimeType\":\"SMB2\"", nas.SettingsJson);
 
-        Assert.True(fresh.Remove("hA NAS 1"));
-        Assert.True(fresh.Remove("hA NAS 3"));
-        Assert.False(fresh.Remove("hA NAS 3"));
+        Assert.True(fresh.Remove("Test NAS 1"));
+        Assert.True(fresh.Remove("Test NAS 3"));
+        Assert.False(fresh.Remove("Test NAS 3"));
         Assert.NotEqual("", fresh.LastError);
         Assert.Equal(0, ScorpioPlayer2027Interop.spis_load());
         fresh.Load();
-        Assert.Null(fresh.Find("hA NAS 1"));
+        Assert.Null(fresh.Find("Test NAS 1"));
     }
 
     [Fact]

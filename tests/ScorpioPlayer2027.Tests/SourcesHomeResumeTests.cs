@@ -15,7 +15,7 @@ public class SourcesHomeResumeTests
     public void ABookmarkIsInTheFilesAsSoonAsItIsAdded()
     {
         // The player saves nothing after adding a bookmark (debug `bm`): a fresh load must still list it.
-        string key = ScorpioPlayer2027Remember.KeyFor("local", "Films hR2", "Film.mkv");
+        string key = ScorpioPlayer2027Remember.KeyFor("local", "Films", "Film.mkv");
         string mark = ScorpioPlayer2027Remember.AddBookmark(key, 75, "scene");
         Assert.Equal(0, ScorpioPlayer2027Interop.spis_load());
         Assert.Equal(mark, (string)Assert.Single(JArray.Parse(ScorpioPlayer2027Remember.BookmarksJson(key)))["key"]!);
