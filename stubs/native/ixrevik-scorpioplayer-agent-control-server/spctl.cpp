@@ -245,7 +245,7 @@ std::string shape(int rc, const std::string& body, int v) {
 
 int http_status(int rc, const std::string& body) {
     switch (rc) {
-    case 0: return 200;
+    case OK: return 200;
     case -12: return 400;
     case -11: return 404;
     case ERR_NOT_IMPL: return 501;

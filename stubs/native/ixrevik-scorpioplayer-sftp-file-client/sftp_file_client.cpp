@@ -25,14 +25,14 @@ struct Sftp {
         if (host.empty()) { err = "no HostName in the settings"; return nullptr; }
         int port = sp::num(s, "ServerPort", 22);
         long timeout = 5;
-        bool no = false;
+        bool process_config = false;
         auto* c = new Conn{ssh_new(), nullptr, "sftp://" + host + (port != 22 ? ":" + std::to_string(port) : ""),
                            "/" + sp::trim_slashes(sp::percent_decode(sp::str(s, "Path")).c_str())};
         ssh_options_set(c->ssh, SSH_OPTIONS_HOST, host.c_str());
         ssh_options_set(c->ssh, SSH_OPTIONS_PORT, &port);
         ssh_options_set(c->ssh, SSH_OPTIONS_USER, user.c_str());
         ssh_options_set(c->ssh, SSH_OPTIONS_TIMEOUT, &timeout);
-        ssh_options_set(c->ssh, SSH_OPTIONS_PROCESS_CONFIG, &no);
+        ssh_options_set(c->ssh, SSH_OPTIONS_PROCESS_CONFIG, &process_config);
         sftp_attributes a = nullptr;
         if (ssh_connect(c->ssh) != SSH_OK)
             err = "cannot connect to " + host + ":" + std::to_string(port) + ": " + ssh_get_error(c->ssh);
