@@ -107,13 +107,14 @@ namespace WelnoVik
                 string name = ScorpioPlayer2027Interop.SprcCommandName(id);
                 NegotiatedLevel = ScorpioPlayer2027Interop.sprc_negotiated_level();
                 LastCommand = name;
-                Interlocked.Increment(ref _commands);
                 try
                 {
                     OnCommand?.Invoke(id, name, ScorpioPlayer2027Interop.sprc_position(), ScorpioPlayer2027Interop.sprc_volume_permille(),
                         ScorpioPlayer2027Interop.sprc_rate_permille(), ScorpioPlayer2027Interop.SprcUri());
                 }
                 catch (Exception ex) { Log($"{name} failed: {ex.Message}"); }
+                // Counted once handed on, so a self-test that sees the count knows the handler ran.
+                Interlocked.Increment(ref _commands);
             }
         }
 
