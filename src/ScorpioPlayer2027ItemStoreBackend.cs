@@ -14,7 +14,6 @@ public static class ScorpioPlayer2027ItemStoreBackend
     private static string ScopePath(int scope) =>
         Path.Combine(Directory, scope == (int)ItemStoreScope.Roaming ? "roaming.json" : "local.json");
 
-
     public static int Install()
     {
         // A second call leaves the installed backend as is and returns 0 without asking the engine

@@ -115,7 +115,6 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
                 });
                 // Passing showPane shows the home pane with the refreshed rows, so the reported
                 // count reflects a populated panel.
-
                 int rows = await RefreshHomeAsync(showPane: true);
                 return AgentReply.Ok(new JObject { ["ok"] = true, ["rows"] = rows });
 

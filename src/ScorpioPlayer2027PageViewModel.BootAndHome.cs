@@ -455,7 +455,6 @@ namespace WelnoVik
                 if (!string.IsNullOrEmpty(info.Path))
                 {
                     await PlayPathAsync(info.Path, info.Name, -1, pos);
-
                     // PlayPathAsync gives no result, so success is read from engine state
                     // afterwards: either the own engine is active or a file is now playing.
                     return _usingOwnEngine || !string.IsNullOrEmpty(PlayingFile);

@@ -866,7 +866,6 @@ namespace WelnoVik
                     {
                         var json = await DownloadSubtitleAsync(idx);
                         _debugTcpServer?.BroadcastEvent(json);
-
                     });
                     return;
                 }

@@ -158,7 +158,6 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
         state["opened"] = opened ? "media" : "failed";
         ScorpioPlayer2027AgentLog.Add("open " + target + " -> " + (opened ? (_usingOwnEngine ? "ffmpeg" : "wmf") : "failed"), "playback");
         return opened ? AgentReply.Ok(state) : new AgentReply(SpctlNative.SPCTL_ERR_BACKEND, state);
-
     }
 
     // ==================================================================== png encoding

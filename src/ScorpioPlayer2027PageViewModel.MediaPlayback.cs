@@ -418,7 +418,6 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
                     return;
                 }
                 var st = _mediaPlayer.PlaybackSession.PlaybackState;
-
                 if (st == MediaPlaybackState.Playing)
                 {
                     // The target state is set before Pause runs, so a waiter on started learns the

@@ -349,7 +349,6 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase
         {
             Log("menu restart requested");
             Container.GetInstance<IUnkownFunctions>().AppInstanceRestart();
-
         }
         catch (Exception ex) { Log($"restart failed: {ex.Message}"); }
     }

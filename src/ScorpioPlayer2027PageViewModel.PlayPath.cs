@@ -143,7 +143,6 @@ public partial class ScorpioPlayer2027PageViewModel : ViewModelBase {
                 encoder.SetPixelData(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8,
                     Windows.Graphics.Imaging.BitmapAlphaMode.Ignore,
                     (uint)width, (uint)height, 96, 96, packed);
-
                 await encoder.FlushAsync();
             }
             LastScreenshotPath = file;

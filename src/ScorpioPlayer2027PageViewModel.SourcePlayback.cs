@@ -180,7 +180,6 @@ namespace WelnoVik
             // before it.
             await Task.Delay(700);
             _debugTcpServer?.BroadcastEvent(JsonExtensions.ToJSONString(new { type = "seek", position = Math.Round(PositionSeconds, 3) }));
-
         }
 
         private async Task TemplateBackFromDebugAsync()

@@ -50,7 +50,6 @@ namespace WelnoVik
             System.IO.File.WriteAllBytes(outPath, data);
             int trackCount = await _playback.AddExternalSubtitleAsync(outPath);
             return ToJson(new { op = "subdl", ok = true, index, bytes = data.Length, path = outPath, subtitleId = trackCount });
-
         }
 
         private static string JsonEscape(string s)

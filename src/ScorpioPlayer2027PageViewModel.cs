@@ -305,7 +305,6 @@ namespace WelnoVik
             // playback keeps going.
             double pos = PositionSeconds;
             var (video, srcW, srcH, srcStride) = await _playback.GrabFrameBgraAsync(pos);
-
             if (video == null || srcW <= 0 || srcH <= 0) return;
             // Uniform fit: one scale for both axes, so the frame keeps its aspect ratio. Example:
             // a 1920x1080 frame in an 800x600 rect gives s = min(0.4167, 0.5555) = 0.4167, which
@@ -431,7 +430,6 @@ namespace WelnoVik
 
         public ObservableCollection<ScorpioPlayer2027HomeItem> HomeItems { get; } = new();
         private readonly Dictionary<string, (ScorpioPlayer2027Source Source, ScorpioPlayer2027SourceItem Item, string Path, string Name)> _homeLookup
-
             = new(StringComparer.OrdinalIgnoreCase);
         private string _homeStatus = "";
         public string HomeEngineVersion { get; private set; } = "";

@@ -408,7 +408,6 @@ public sealed class ScorpioPlayer2027Playback
 
         // Four output bytes per pixel, so a 4x2 bitmap becomes 32 BGRA bytes.
         var bgra = new byte[(long)width * height * 4];
-
         var count = width * height;
         for (int i = 0; i < count; i++)
         {

@@ -47,7 +47,6 @@ public static class ScorpioPlayer2027Remember
         if (string.IsNullOrEmpty(key)) return false;
         // Seconds are stored as rounded milliseconds in the roaming scope, e.g. 12.3456 s becomes
         // 12346. The store is saved only when the write succeeded.
-
         int rc = ScorpioPlayer2027Interop.spis_set_i64((int)ItemStoreScope.Roaming, Container, key, (long)Math.Round(seconds * 1000.0));
         if (rc == 0) ScorpioPlayer2027Interop.spis_save();
         return rc == 0;
